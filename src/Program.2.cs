@@ -1,5 +1,8 @@
 using System;
 using System.DirectoryServices;
+using System.IO;
+using System.Net;
+using System.Text;
 using System.Management;
 using System.Windows.Forms;
 
@@ -7,6 +10,171 @@ namespace Velmera.Diagnostics
 {
     internal partial class Program
     {
+        private const string EMPRESA = "VELMERA - Profesionales en Infraestructura TI";
+        private const string CONSULTOR = "Esp. Juan Perez Gomez";
+
+        // Cliente público de Microsoft Graph PowerShell: admite el flujo de contraseña sin secreto de cliente.
+        private const string ClientePublicoMicrosoft = "14d82eec-204b-4c2f-b7e8-296a70dab67e";
+
+        /// <summary>
+        /// Reads a password from the keyboard, echoing '*' for each character. Backspace erases
+        /// the last one and Enter ends. With redirected input (ReadKey throws) a plain line is read
+        /// instead, which is null at the end of input.
+        /// </summary>
+        private static string LeerContrasenaEnmascarada()
+        {
+            StringBuilder sb = new StringBuilder();
+            while (true)
+            {
+                ConsoleKeyInfo tecla;
+                try
+                {
+                    if (System.Console.IsInputRedirected) return System.Console.ReadLine();
+                    tecla = System.Console.ReadKey(true);
+                }
+                catch (InvalidOperationException)
+                {
+                    return System.Console.ReadLine();
+                }
+
+                if (tecla.Key == ConsoleKey.Enter) return sb.ToString();
+                if (tecla.Key == ConsoleKey.Backspace)
+                {
+                    if (sb.Length > 0)
+                    {
+                        sb.Length--;
+                        System.Console.Write("\b \b");
+                    }
+                }
+                else if (!char.IsControl(tecla.KeyChar))
+                {
+                    sb.Append(tecla.KeyChar);
+                    System.Console.Write('*');
+                }
+            }
+        }
+
+        private static void MostrarDisclaimerPrevioCloud()
+        {
+            System.Console.ForegroundColor = ConsoleColor.Cyan;
+            System.Console.WriteLine("\n  ==============================================================================");
+            System.Console.ForegroundColor = ConsoleColor.Yellow;
+            System.Console.WriteLine("   >>> EVALUACIÓN CLOUD HÍBRIDA FACULTATIVA: MICROSOFT CLOUD Y AWS <<<");
+            System.Console.ForegroundColor = ConsoleColor.White;
+            System.Console.WriteLine("   A continuación se consultará si desea incluir el Tenant Microsoft (M365 / Entra ID)");
+            System.Console.WriteLine("   y la cuenta de Amazon Web Services (AWS) en el diagnóstico.");
+            System.Console.WriteLine("   La evaluación requiere autorización expresa de la organización. Si no cuenta con");
+            System.Console.WriteLine("   ella o con credenciales, presione [ENTER] para omitir: quedará asentado en el");
+            System.Console.WriteLine("   Informe Ejecutivo como '[NO EVALUADO]'.");
+            System.Console.ForegroundColor = ConsoleColor.Cyan;
+            System.Console.WriteLine("  ==============================================================================");
+            System.Console.ResetColor();
+        }
+
+        private static void MostrarDisclaimerLegal(string proveedor)
+        {
+            System.Console.ForegroundColor = ConsoleColor.Cyan;
+            System.Console.WriteLine("\n  ==============================================================================");
+            System.Console.ForegroundColor = ConsoleColor.Red;
+            System.Console.WriteLine("   >>> DESCARGO LEGAL DE RESPONSABILIDAD Y POLÍTICA ZERO-STORAGE <<<");
+            System.Console.WriteLine("   VALIDACIÓN FACULTATIVA: " + proveedor);
+            System.Console.ForegroundColor = ConsoleColor.Green;
+            System.Console.WriteLine("   1. CERO ALMACENAMIENTO (ZERO-STORAGE): Las credenciales se validan únicamente en");
+            System.Console.WriteLine("      memoria RAM volátil y se destruyen inmediatamente. Jamás se guardan en disco");
+            System.Console.WriteLine("      ni en el archivo .dll.");
+            System.Console.ForegroundColor = ConsoleColor.White;
+            System.Console.WriteLine("   2. EXONERACIÓN DE RESPONSABILIDAD: VELMERA y su Consultor quedan exentos de toda");
+            System.Console.WriteLine("      responsabilidad ante bloqueos preventivos o alertas SOC/SIEM. Si no desea evaluar");
+            System.Console.WriteLine("      este entorno o no recuerda la clave, presione [ENTER] y quedará asentado en el");
+            System.Console.WriteLine("      Informe Ejecutivo como '[NO EVALUADO]'.");
+            System.Console.ForegroundColor = ConsoleColor.Cyan;
+            System.Console.WriteLine("  ==============================================================================");
+            System.Console.ResetColor();
+        }
+
+        /// <summary>
+        /// Signs in to Microsoft Entra ID with the OAuth 2.0 password grant of a public client
+        /// (scope Microsoft Graph .default) at "&lt;login endpoint&gt;&lt;tenant&gt;/oauth2/v2.0/token".
+        /// A token back means true. A tenant typed as "user@domain" is looked up by its domain.
+        /// The login endpoint is https://login.microsoftonline.com/ unless VELMERA_MS_LOGIN_URL
+        /// names another.
+        /// </summary>
+        public static bool ValidarConexionTenantMicrosoft(string tenant, string usuario, string password, out string motivo)
+        {
+            motivo = "";
+            if (string.IsNullOrEmpty(usuario) || string.IsNullOrEmpty(password))
+            {
+                motivo = "Los campos Usuario y Contraseña son obligatorios.";
+                return false;
+            }
+
+            tenant = tenant ?? "";
+            if (tenant.Contains("@")) tenant = tenant.Substring(tenant.IndexOf('@') + 1);
+            string login = Environment.GetEnvironmentVariable("VELMERA_MS_LOGIN_URL");
+            if (string.IsNullOrEmpty(login)) login = "https://login.microsoftonline.com/";
+
+            try
+            {
+                string cuerpo = "client_id=" + ClientePublicoMicrosoft +
+                                "&grant_type=password" +
+                                "&scope=" + Uri.EscapeDataString("https://graph.microsoft.com/.default") +
+                                "&username=" + Uri.EscapeDataString(usuario) +
+                                "&password=" + Uri.EscapeDataString(password);
+                byte[] buffer = Encoding.UTF8.GetBytes(cuerpo);
+
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(login.TrimEnd('/') + "/" + Uri.EscapeDataString(tenant) + "/oauth2/v2.0/token");
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded";
+                request.Timeout = 6500;
+                request.UserAgent = "VELMERA-Diagnostic-Agent/1.0";
+                request.ContentLength = buffer.Length;
+                using (Stream reqStream = request.GetRequestStream())
+                {
+                    reqStream.Write(buffer, 0, buffer.Length);
+                }
+
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                {
+                    if (reader.ReadToEnd().Contains("\"access_token\""))
+                    {
+                        motivo = "Credenciales validadas con éxito en Microsoft Entra ID.";
+                        return true;
+                    }
+                }
+            }
+            catch (WebException webEx)
+            {
+                // Entra ID answers errors with a 400 whose JSON body carries the AADSTS code.
+                if (webEx.Response != null)
+                {
+                    try
+                    {
+                        using (StreamReader reader = new StreamReader(webEx.Response.GetResponseStream()))
+                        {
+                            string respText = reader.ReadToEnd();
+                            if (respText.Contains("AADSTS50126") || respText.Contains("AADSTS50034"))
+                                motivo = "Usuario o contraseña de Microsoft Entra ID incorrectos.";
+                            else if (respText.Contains("AADSTS90002") || respText.Contains("AADSTS900023"))
+                                motivo = "Tenant Microsoft '" + tenant + "' no encontrado.";
+                            else if (respText.Contains("AADSTS50076") || respText.Contains("AADSTS50079"))
+                                motivo = "La cuenta requiere autenticación multifactor (MFA); use una cuenta de servicio sin MFA.";
+                        }
+                    }
+                    catch { }
+                }
+                if (motivo == "") motivo = "Error de autenticación Microsoft (" + webEx.Message + ").";
+                return false;
+            }
+            catch (Exception ex)
+            {
+                motivo = ex.Message;
+                return false;
+            }
+            motivo = "Microsoft Entra ID no devolvió un token de acceso.";
+            return false;
+        }
+
         /// <summary>
         /// Asks whether to audit the Microsoft and AWS cloud accounts and records the outcome in
         /// info. Each provider ends in exactly one of three states: connected, skipped with a

@@ -300,6 +300,23 @@ namespace Velmera.Diagnostics
             Console.ResetColor();
         }
 
+        /// <summary>
+        /// Makes the client name safe as a file-name prefix: letters, digits, '-' and '_' stay,
+        /// white space becomes '_', everything else is dropped. Null, or a name with nothing
+        /// usable, gives "".
+        /// </summary>
+        private static string LimpiarNombreArchivo(string nombre)
+        {
+            if (string.IsNullOrEmpty(nombre)) return "";
+            StringBuilder sb = new StringBuilder();
+            foreach (char c in nombre.Trim())
+            {
+                if (char.IsLetterOrDigit(c) || c == '-' || c == '_') sb.Append(c);
+                else if (char.IsWhiteSpace(c)) sb.Append('_');
+            }
+            return sb.ToString().Trim('_');
+        }
+
         private static string SolicitarCarpetaDestino()
         {
             // Loop until a usable folder path is returned. Invalid input and a cancelled dialog

@@ -10,11 +10,175 @@ using Microsoft.Win32;
 using System.Management;
 using System.ServiceProcess;
 using System.Linq;
+using System.Globalization;
+using System.Windows.Forms;
 
 namespace Velmera.Diagnostics
 {
     internal partial class Program
     {
+        // Registro cifrado del inicio del período de prueba, junto al ejecutable.
+        private const string ArchivoRegistroPrueba = "velmera.lic";
+        private const int HorasPeriodoPrueba = 72;
+
+        // Categorías y códigos de reporte de las opciones 1 a 8 del menú, en orden.
+        internal static readonly string[] CategoriasMenu = { "ACTIVEDIRECTORY", "RED", "SERVIDORES", "SEGURIDAD", "BASEDATOS", "BACKUP", "CLOUD", "TODO" };
+        internal static readonly string[] CodigosMenu = { "AD", "RED", "SRV", "SEG", "BD", "BKP", "CLOUD", "INTEGRAL" };
+
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            if (!VerificarPeriodoPrueba()) return;
+
+            if (args.Length > 0 && args[0] == "--gui")
+            {
+                Application.EnableVisualStyles();
+                Application.Run(new RensazaForm());
+                return;
+            }
+
+            Console.ForegroundColor = ConsoleColor.Cyan;
+            Console.WriteLine("================================================================================");
+            Console.ForegroundColor = ConsoleColor.Yellow;
+            Console.WriteLine("     VELMERA - SUITE DE AUDITORÍA Y DIAGNÓSTICO DE INFRAESTRUCTURA TI            ");
+            Console.ForegroundColor = ConsoleColor.White;
+            Console.WriteLine("     " + EMPRESA);
+            Console.ForegroundColor = ConsoleColor.Cyan;
+            Console.WriteLine("================================================================================");
+            Console.ResetColor();
+
+            Console.ForegroundColor = ConsoleColor.Yellow;
+            Console.Write("\n >>> INGRESE EL NOMBRE DE LA EMPRESA / ORGANIZACIÓN CLIENTE: ");
+            Console.ResetColor();
+            string empresaCliente = (Console.ReadLine() ?? "").Trim();
+            _empresaActual = empresaCliente;
+
+            string perfil = null;
+            while (perfil == null)
+            {
+                Console.ForegroundColor = ConsoleColor.Yellow;
+                Console.WriteLine("\n >>> SELECCIONE EL PERFIL DE LA ORGANIZACIÓN AUDITADA:");
+                Console.ResetColor();
+                Console.WriteLine(" [1] Stand-alone / Servidor Único / Oficina Simple / Home Office (Sin DC)");
+                Console.WriteLine(" [2] PYME o CAMPUS / Mediana Empresa");
+                Console.WriteLine(" [3] Corporativo Multi-Sede / Sector Bancario");
+                Console.Write(" Ingrese opción [1-3, ENTER para 1]: ");
+                string inPerfil = Console.ReadLine();
+                // El fin de la entrada cuenta como ENTER, de modo que la pregunta no se repite sin fin.
+                inPerfil = inPerfil == null ? "" : inPerfil.Trim();
+                if (inPerfil == "" || inPerfil == "1") perfil = "STANDALONE";
+                else if (inPerfil == "2") perfil = "PYME_CAMPUS";
+                else if (inPerfil == "3") perfil = "MULTI_SEDE_BANCARIO";
+                else
+                {
+                    Console.ForegroundColor = ConsoleColor.Red;
+                    Console.WriteLine(" [!] Opción no válida. Ingrese 1, 2 o 3.");
+                    Console.ResetColor();
+                }
+            }
+
+            InformacionServidorAuditado info = ConfigurarContextoDirectorioActivo(perfil);
+
+            while (true)
+            {
+                MostrarMenuOpciones();
+                Console.ForegroundColor = ConsoleColor.Yellow;
+                Console.Write("\n Ingrese opción [1-8, L, 0]: ");
+                Console.ResetColor();
+                string opcion = Console.ReadLine();
+                if (opcion == null || opcion.Trim() == "0") return;
+                opcion = opcion.Trim();
+
+                int indice;
+                if (opcion.Length == 1 && int.TryParse(opcion, out indice) && indice >= 1 && indice <= CategoriasMenu.Length)
+                {
+                    EjecutarDiagnosticoEspecifico(CategoriasMenu[indice - 1], CodigosMenu[indice - 1], perfil, empresaCliente, info);
+                }
+                else if (opcion.Equals("L", StringComparison.OrdinalIgnoreCase))
+                {
+                    using (LinuxRemoteAuditDialog dialogo = new LinuxRemoteAuditDialog())
+                    {
+                        dialogo.ShowDialog();
+                    }
+                }
+                else
+                {
+                    Console.ForegroundColor = ConsoleColor.Red;
+                    Console.WriteLine(" [!] Opción no válida. Ingrese un número del 1 al 8, L o 0 para salir.");
+                    Console.ResetColor();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The 72-hour trial gate. The first start seals its UTC time in a licence container beside
+        /// the program; later starts open it and show the lock screen once 72 hours have passed, or,
+        /// without a date, when the record does not open. Returns true while the trial runs.
+        /// </summary>
+        private static bool VerificarPeriodoPrueba()
+        {
+            string ruta = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ArchivoRegistroPrueba);
+            if (!File.Exists(ruta))
+            {
+                File.WriteAllBytes(ruta, VelmeraSecurityEngine.EncryptLicensePayload(DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture)));
+                return true;
+            }
+
+            DateTime inicio;
+            try
+            {
+                string registro = VelmeraSecurityEngine.DecryptPayload(File.ReadAllBytes(ruta), true);
+                inicio = DateTime.Parse(registro, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+            }
+            catch
+            {
+                MostrarPantallaBloqueo("");
+                return false;
+            }
+
+            DateTime fin = inicio.AddHours(HorasPeriodoPrueba);
+            if (DateTime.UtcNow >= fin)
+            {
+                MostrarPantallaBloqueo(fin.ToLocalTime().ToString("yyyy-MM-dd HH:mm"));
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Lowercase hexadecimal text of the bytes, as Signature Version 4 writes hashes and
+        /// signatures.
+        /// </summary>
+        private static string ToHexAws(byte[] datos)
+        {
+            StringBuilder sb = new StringBuilder(datos.Length * 2);
+            foreach (byte b in datos) sb.Append(b.ToString("x2"));
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// HMAC-SHA256 of the UTF-8 bytes of the text under the given key.
+        /// </summary>
+        private static byte[] HmacSHA256(byte[] clave, string datos)
+        {
+            using (HMACSHA256 hmac = new HMACSHA256(clave))
+            {
+                return hmac.ComputeHash(Encoding.UTF8.GetBytes(datos));
+            }
+        }
+
+        /// <summary>
+        /// Signature Version 4 signing key: "AWS4" + secret, chained through the date, region,
+        /// service and "aws4_request".
+        /// </summary>
+        private static byte[] GetSignatureKeyAws(string secretKey, string dateStamp, string region, string service)
+        {
+            byte[] kDate = HmacSHA256(Encoding.UTF8.GetBytes("AWS4" + secretKey), dateStamp);
+            byte[] kRegion = HmacSHA256(kDate, region);
+            byte[] kService = HmacSHA256(kRegion, service);
+            return HmacSHA256(kService, "aws4_request");
+        }
+
         public static bool ValidarConexionAws(string cuenta, string accessKey, string secretKey, out string errorDetalle)
         {
             errorDetalle = "";
@@ -28,9 +192,11 @@ namespace Velmera.Diagnostics
             {
                 string httpMethod = "POST";
                 string service = "sts";
-                string host = "sts.amazonaws.com";
                 string region = "us-east-1";
-                string endpoint = "https://sts.amazonaws.com/";
+                // VELMERA_AWS_STS_URL apunta la validación a otro endpoint STS (p. ej. un laboratorio local).
+                string endpoint = Environment.GetEnvironmentVariable("VELMERA_AWS_STS_URL");
+                if (string.IsNullOrEmpty(endpoint)) endpoint = "https://sts.amazonaws.com/";
+                string host = new Uri(endpoint).Authority;
                 DateTime t = DateTime.UtcNow;
                 // Both stamps come from the same instant, so the date in X-Amz-Date and the date
                 // in the credential scope always agree, even just before midnight UTC.
@@ -313,13 +479,11 @@ namespace Velmera.Diagnostics
         }
 
         /// <summary>
-        /// Starts from a stand-alone profile and overwrites it from the role that is detected and
-        /// chosen. Every path that returns goes through SolicitarContextoCloud. If domain
-        /// authentication fails five times, the process exits.
+        /// The stand-alone profile that every directory context starts from.
         /// </summary>
-        private static InformacionServidorAuditado ConfigurarContextoDirectorioActivo(string perfilEmpresa)
+        internal static InformacionServidorAuditado InformacionStandalone()
         {
-            var info = new InformacionServidorAuditado
+            return new InformacionServidorAuditado
             {
                 DominioAD = "STANDALONE",
                 RolServidor = "Stand-alone (Servidor Autónomo)",
@@ -334,6 +498,16 @@ namespace Velmera.Diagnostics
                 UsuarioAws = "",
                 AwsConectado = false
             };
+        }
+
+        /// <summary>
+        /// Starts from a stand-alone profile and overwrites it from the role that is detected and
+        /// chosen. Every path that returns goes through SolicitarContextoCloud. If domain
+        /// authentication fails five times, the process exits.
+        /// </summary>
+        private static InformacionServidorAuditado ConfigurarContextoDirectorioActivo(string perfilEmpresa)
+        {
+            var info = InformacionStandalone();
 
             if (perfilEmpresa == "STANDALONE")
             {

@@ -40,7 +40,7 @@ namespace Velmera.Diagnostics
         /// <summary>
         /// Cifra el contenido de configuración de licencia local utilizando AES-256-CBC + HMAC-SHA256 con HMAC Seed.
         /// Estructura binaria de salida:
-        /// [Identificador ASCII: "VELMERA-LIC-V1" (12 bytes)]
+        /// [Identificador ASCII: "VELMERA-LIC-V1" (14 bytes)]
         /// [Vector de Inicialización IV: 16 bytes]
         /// [Payload Cifrado AES-256-CBC: N bytes]
         /// [Firma de Integridad HMAC-SHA256: 32 bytes finales (sobre todo lo anterior)]
@@ -90,7 +90,7 @@ namespace Velmera.Diagnostics
         /// <summary>
         /// Cifra un contenido usando AES-256-CBC con clave dinámica + HMAC-SHA256.
         /// Estructura binaria de salida:
-        /// [Identificador ASCII: "VELMERA-SEC-V3" (12 bytes)]
+        /// [Identificador ASCII: "VELMERA-SEC-V3" (14 bytes)]
         /// [Longitud Clave Cifrada RSA: Int32 (4 bytes)]
         /// [Clave AES-256 (32 bytes) Cifrada con RSA PKCS#1 v1.5: N bytes]
         /// [Vector de Inicialización IV: 16 bytes]
@@ -181,11 +181,11 @@ namespace Velmera.Diagnostics
                 }
 
                 byte[] iv = new byte[16];
-                Array.Copy(rawData, 12, iv, 0, 16);
+                Array.Copy(rawData, HeaderLic.Length, iv, 0, 16);
 
-                int cipherLen = payloadSigLength - 28;
+                int cipherLen = payloadSigLength - HeaderLic.Length - 16;
                 byte[] cipherText = new byte[cipherLen];
-                Array.Copy(rawData, 28, cipherText, 0, cipherLen);
+                Array.Copy(rawData, HeaderLic.Length + 16, cipherText, 0, cipherLen);
 
                 using (Aes aes = Aes.Create())
                 {
