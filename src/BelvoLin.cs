@@ -193,16 +193,7 @@ namespace Velmera.Diagnostics
             if (runCloudMicrosoft) { ActualizarBarraProgreso(95, "Validando integración Cloud Microsoft Entra ID / M365..."); AuditarCloudMicrosoftInterno(sbJson, infoServidor); if (runCloudAws) sbJson.AppendLine(","); }
             if (runCloudAws) { ActualizarBarraProgreso(98, "Validando integración Cloud Amazon Web Services (AWS)..."); AuditarCloudAwsInterno(sbJson, infoServidor); }
 
-            string currentJsonPotential = sbJson.ToString();
-            // This removes the dangling comma, either after the last section or after "metadata"
-            // when no section ran. LastIndexOf finds that comma because only whitespace follows
-            // it.
-            if (currentJsonPotential.TrimEnd().EndsWith(","))
-            {
-                int commaLastPos = currentJsonPotential.LastIndexOf(',');
-                sbJson.Remove(commaLastPos, 1);
-            }
-            sbJson.AppendLine("}");
+            CerrarJsonReporte(sbJson);
 
             // "hh" is the 12-hour clock, so the am/pm suffix is taken from the 24-hour Hour. At
             // 15:07 the stamp ends in "_03-07pm".

@@ -208,17 +208,7 @@ namespace Velmera.Diagnostics
             Console.WriteLine("  [+] Telemetría y auditoría de infraestructura completada con éxito.\n");
             Console.ResetColor();
 
-            // Cerrar el JSON limpiamente sin la coma residual (trailing comma)
-            string jsonFinal = jsonBuilder.ToString().TrimEnd();
-            // The check runs on a trimmed copy so trailing newlines do not hide the comma. The
-            // removal itself works on the builder, at the last comma it contains, before the
-            // closing brace is appended.
-            if (jsonFinal.EndsWith(","))
-            {
-                int lastCommaIndex = jsonBuilder.ToString().LastIndexOf(',');
-                jsonBuilder.Remove(lastCommaIndex, 1);
-            }
-            jsonBuilder.AppendLine("}");
+            CerrarJsonReporte(jsonBuilder);
 
             // The timestamp below uses the 12-hour "hh" format with no AM/PM designator. This
             // suffix keeps 02-05 in the morning and 02-05 in the afternoon from producing the same
@@ -298,6 +288,25 @@ namespace Velmera.Diagnostics
             Console.WriteLine(" para la entrega de su INFORME EJECUTIVO CORPORATIVO DE SALUD TI.");
             Console.WriteLine("================================================================================");
             Console.ResetColor();
+        }
+
+        /// <summary>
+        /// Closes the report JSON: a comma left after the last section (or after "metadata" when
+        /// no section ran) is removed, then the closing brace is appended.
+        /// </summary>
+        private static void CerrarJsonReporte(StringBuilder jsonBuilder)
+        {
+            // Cerrar el JSON limpiamente sin la coma residual (trailing comma)
+            string jsonFinal = jsonBuilder.ToString().TrimEnd();
+            // The check runs on a trimmed copy so trailing newlines do not hide the comma. The
+            // removal itself works on the builder, at the last comma it contains, before the
+            // closing brace is appended.
+            if (jsonFinal.EndsWith(","))
+            {
+                int lastCommaIndex = jsonBuilder.ToString().LastIndexOf(',');
+                jsonBuilder.Remove(lastCommaIndex, 1);
+            }
+            jsonBuilder.AppendLine("}");
         }
 
         /// <summary>
