@@ -1,11 +1,18 @@
 #!/usr/bin/env python3
 # Local AWS STS for the lab: runs moto's server on 127.0.0.1 with real SigV4 checks
 # after the setup calls (IAM user + access key), then prints the key and serves.
-import argparse, logging, os, signal, threading
+import argparse, logging, os, signal
 
 # moto reads this once, at import time (moto/settings.py): the first N actions skip auth.
 LLAMADAS_SIN_AUTH = 2  # CreateUser, CreateAccessKey
 os.environ["INITIAL_NO_AUTH_ACTION_COUNT"] = str(LLAMADAS_SIN_AUTH)
+
+# Stop signals: blocked before any thread starts, taken only by sigwait() at the end
+# (SIG_DFL first: a background job from a script may inherit SIGINT ignored).
+SENALES = {signal.SIGTERM, signal.SIGINT}
+for senal in SENALES:
+    signal.signal(senal, signal.SIG_DFL)
+signal.pthread_sigmask(signal.SIG_BLOCK, SENALES)
 
 import boto3  # noqa: E402
 from moto.server import ThreadedMotoServer  # noqa: E402
@@ -26,8 +33,5 @@ if __name__ == "__main__":
     # sts:GetCallerIdentity needs no policy (moto, like AWS, always allows it).
     print(f"AWS_ACCESS_KEY_ID={clave['AccessKeyId']} AWS_SECRET_ACCESS_KEY={clave['SecretAccessKey']}")
     print(f"listo http://127.0.0.1:{puerto}/", flush=True)
-    fin = threading.Event()
-    signal.signal(signal.SIGTERM, lambda *a: fin.set())
-    signal.signal(signal.SIGINT, lambda *a: fin.set())
-    fin.wait()
+    signal.sigwait(SENALES)
     servidor.stop()
