@@ -87,10 +87,10 @@ namespace Velmera.Diagnostics
             catch { }
 
             // Split the decimal hours back into whole units. For example, 5.25 h gives h=5, the
-            // remaining 0.25 h is 15.0 min so m=15, and the leftover 0.0 min gives s=0.
+            // remaining 0.25 h rounds to 900 s, so m=15 and s=0.
             int h = (int)uptimeHoras;
-            int m = (int)((uptimeHoras - (double)h) * 60.0);
-            int s = (int)Math.Round(((uptimeHoras - (double)h) * 60.0 - (double)m) * 60.0);
+            int m = (int)Math.Round((uptimeHoras - (double)h) * 3600.0) / 60;
+            int s = (int)Math.Round((uptimeHoras - (double)h) * 3600.0) % 60;
             string tiempoFormateado = string.Format("{0} horas, {1} minutos, {2} segundos", h, m, s);
 
             StringBuilder jsonBuilder = new StringBuilder();

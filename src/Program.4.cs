@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Management;
 using System.IO;
+using System.Globalization;
 using System.Text;
 using System.Net.NetworkInformation;
 using System.Diagnostics;
@@ -186,17 +187,17 @@ namespace Velmera.Diagnostics
             sb.AppendLine("    \"gateway_ip\": \"" + EscapeJson(gateway) + "\",");
             sb.AppendLine("    \"ping_gateway_exitoso\": " + (prGw.Exitoso ? "true" : "false") + ",");
             sb.AppendLine("    \"gateway_latencia_ms\": " + prGw.LatenciaMediaMs + ",");
-            sb.AppendLine("    \"gateway_jitter_ms\": " + prGw.JitterMs + ",");
+            sb.AppendLine("    \"gateway_jitter_ms\": " + prGw.JitterMs.ToString(CultureInfo.InvariantCulture) + ",");
             sb.AppendLine("    \"gateway_ttl\": " + prGw.TtlPromedio + ",");
-            sb.AppendLine("    \"gateway_perdida_pct\": " + prGw.PerdidaPorcentaje + ",");
+            sb.AppendLine("    \"gateway_perdida_pct\": " + prGw.PerdidaPorcentaje.ToString(CultureInfo.InvariantCulture) + ",");
             sb.AppendLine("    \"ping_internet_8888\": " + (prGoogle.Exitoso ? "true" : "false") + ",");
             sb.AppendLine("    \"internet_8888_latencia_ms\": " + prGoogle.LatenciaMediaMs + ",");
-            sb.AppendLine("    \"internet_8888_jitter_ms\": " + prGoogle.JitterMs + ",");
+            sb.AppendLine("    \"internet_8888_jitter_ms\": " + prGoogle.JitterMs.ToString(CultureInfo.InvariantCulture) + ",");
             sb.AppendLine("    \"internet_8888_ttl\": " + prGoogle.TtlPromedio + ",");
-            sb.AppendLine("    \"internet_8888_perdida_pct\": " + prGoogle.PerdidaPorcentaje + ",");
+            sb.AppendLine("    \"internet_8888_perdida_pct\": " + prGoogle.PerdidaPorcentaje.ToString(CultureInfo.InvariantCulture) + ",");
             sb.AppendLine("    \"ping_cloudflare_1111\": " + (prCloud.Exitoso ? "true" : "false") + ",");
             sb.AppendLine("    \"cloudflare_latencia_ms\": " + prCloud.LatenciaMediaMs + ",");
-            sb.AppendLine("    \"cloudflare_jitter_ms\": " + prCloud.JitterMs + ",");
+            sb.AppendLine("    \"cloudflare_jitter_ms\": " + prCloud.JitterMs.ToString(CultureInfo.InvariantCulture) + ",");
             sb.AppendLine("    \"resolucion_dns_ok\": " + (dnsResOk ? "true" : "false") + ",");
             sb.AppendLine("    \"tiempo_dns_ms\": " + tDns + ",");
             sb.Append("    \"traceroute_saltos\": [");
@@ -305,12 +306,12 @@ namespace Velmera.Diagnostics
             double ramUsePct = ramTotalGb > 0 ? Math.Round((ramUsedGb / ramTotalGb) * 100.0, 1) : 0.0;
 
             sb.AppendLine("    \"sistema_operativo\": \"" + EscapeJson(osCaption) + "\",");
-            sb.AppendLine("    \"uptime_horas\": " + hoursUptime + ",");
+            sb.AppendLine("    \"uptime_horas\": " + hoursUptime.ToString(CultureInfo.InvariantCulture) + ",");
             sb.AppendLine("    \"cpu_uso_porcentaje\": " + cpuUso + ",");
-            sb.AppendLine("    \"ram_total_gb\": " + ramTotalGb + ",");
-            sb.AppendLine("    \"ram_en_uso_gb\": " + ramUsedGb + ",");
-            sb.AppendLine("    \"ram_libre_gb\": " + ramFreeGb + ",");
-            sb.AppendLine("    \"ram_uso_porcentaje\": " + ramUsePct);
+            sb.AppendLine("    \"ram_total_gb\": " + ramTotalGb.ToString(CultureInfo.InvariantCulture) + ",");
+            sb.AppendLine("    \"ram_en_uso_gb\": " + ramUsedGb.ToString(CultureInfo.InvariantCulture) + ",");
+            sb.AppendLine("    \"ram_libre_gb\": " + ramFreeGb.ToString(CultureInfo.InvariantCulture) + ",");
+            sb.AppendLine("    \"ram_uso_porcentaje\": " + ramUsePct.ToString(CultureInfo.InvariantCulture));
             sb.AppendLine("  },");
 
             sb.AppendLine("  \"almacenamiento\": [");
@@ -329,7 +330,7 @@ namespace Velmera.Diagnostics
                     // For example, a 500 GB drive with 60 GB free is at 12% and raises the alert.
                     bool alertaEspacio = pctLibre < 15.0;
 
-                    string stoEntry = "    {\n      \"unidad\": \"" + EscapeJson(di.Name) + "\",\n      \"etiqueta\": \"" + EscapeJson(di.VolumeLabel) + "\",\n      \"tamano_gb\": " + tamGb + ",\n      \"libre_gb\": " + libreGb + ",\n      \"porcentaje_libre\": " + pctLibre + ",\n      \"alerta_espacio\": " + (alertaEspacio ? "true" : "false") + "\n    }";
+                    string stoEntry = "    {\n      \"unidad\": \"" + EscapeJson(di.Name) + "\",\n      \"etiqueta\": \"" + EscapeJson(di.VolumeLabel) + "\",\n      \"tamano_gb\": " + tamGb.ToString(CultureInfo.InvariantCulture) + ",\n      \"libre_gb\": " + libreGb.ToString(CultureInfo.InvariantCulture) + ",\n      \"porcentaje_libre\": " + pctLibre.ToString(CultureInfo.InvariantCulture) + ",\n      \"alerta_espacio\": " + (alertaEspacio ? "true" : "false") + "\n    }";
                     storageEntries.Add(stoEntry);
                 }
             }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.Text;
 using System.Diagnostics;
 using System.Collections.Generic;
@@ -142,13 +143,14 @@ namespace Velmera.Diagnostics
                     {
                         string repadminOutput = process.StandardOutput.ReadToEnd();
                         process.WaitForExit(3000);
-                        // The text match is checked before the exit code, so any output containing
-                        // "0 /" or "largest delta" is reported as healthy whatever the exit code.
-                        if (repadminOutput.Contains("0 /") || repadminOutput.Contains("largest delta"))
+                        // Un conteo de fallos distinto de cero ("3 /   5") marca errores de replicación,
+                        // sea cual sea el código de salida; "0 /" en cada fila es replicación sana.
+                        bool fallosReplicacion = System.Text.RegularExpressions.Regex.IsMatch(repadminOutput, @"\b[1-9]\d*\s+/\s+\d");
+                        if (!fallosReplicacion && repadminOutput.Contains("0 /"))
                         {
                             estadoReplicacion = "[OK] Replicación de Dominio Sincronizada y Saludable";
                         }
-                        else if (process.ExitCode == 0)
+                        else if (!fallosReplicacion && process.ExitCode == 0)
                         {
                             estadoReplicacion = "[OK] Servicio de Replicación Activo";
                         }
@@ -308,7 +310,8 @@ namespace Velmera.Diagnostics
                                 {
                                     searcher.Filter = "(objectClass=msDS-PasswordSettings)";
                                     searcher.PropertiesToLoad.Add("cn");
-                                    foreach (SearchResult res in searcher.FindAll())
+                                    using (SearchResultCollection resultados = searcher.FindAll())
+                                    foreach (SearchResult res in resultados)
                                     {
                                         // Every result is counted, even those without a cn, so the
                                         // total can exceed the number of names listed.
@@ -328,7 +331,7 @@ namespace Velmera.Diagnostics
 
             sb.AppendLine("    \"dominio_detectado\": \"" + EscapeJson(dominio) + "\",");
             sb.AppendLine("    \"pso_politicas_total\": " + totalPSOs + ",");
-            sb.AppendLine("    \"pso_politicas_detectadas\": [\"" + string.Join("\", \"", listaPSOs.ToArray()) + "\"],");
+            sb.AppendLine("    \"pso_politicas_detectadas\": [" + (listaPSOs.Count > 0 ? "\"" + string.Join("\", \"", listaPSOs.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
             
             sb.AppendLine("    \"unido_a_dominio\": " + (adHabilitado ? "true" : "false") + ",");
             sb.AppendLine("    \"es_controlador_dominio\": " + (esControladorDominio ? "true" : "false") + ",");
@@ -337,13 +340,13 @@ namespace Velmera.Diagnostics
             sb.AppendLine("    \"servicio_dns_activo\": " + (dnsRunning ? "true" : "false") + ",");
             sb.AppendLine("    \"srv_dns_instalado\": " + (dnsServiceInstalled ? "true" : "false") + ",");
             sb.AppendLine("    \"srv_dns_activo\": " + (dnsRunning ? "true" : "false") + ",");
-            sb.AppendLine("    \"srv_dns_reenviadores\": [\"" + string.Join("\", \"", forwarders.ToArray()) + "\"],");
-            sb.AppendLine("    \"srv_dns_zonas\": [\"" + string.Join("\", \"", dnsZones.ToArray()) + "\"],");
+            sb.AppendLine("    \"srv_dns_reenviadores\": [" + (forwarders.Count > 0 ? "\"" + string.Join("\", \"", forwarders.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
+            sb.AppendLine("    \"srv_dns_zonas\": [" + (dnsZones.Count > 0 ? "\"" + string.Join("\", \"", dnsZones.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
             sb.AppendLine("    \"srv_dns_estado\": \"" + EscapeJson(dnsEstado) + "\",");
             sb.AppendLine("    \"servicio_dhcp_activo\": " + (dhcpRunning ? "true" : "false") + ",");
             sb.AppendLine("    \"srv_dhcp_instalado\": " + (dhcpServiceInstalled ? "true" : "false") + ",");
             sb.AppendLine("    \"srv_dhcp_activo\": " + (dhcpRunning ? "true" : "false") + ",");
-            sb.AppendLine("    \"srv_dhcp_ambitos\": [\"" + string.Join("\", \"", ambitosDHCP.ToArray()) + "\"],");
+            sb.AppendLine("    \"srv_dhcp_ambitos\": [" + (ambitosDHCP.Count > 0 ? "\"" + string.Join("\", \"", ambitosDHCP.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
             sb.AppendLine("    \"srv_dhcp_reservas_total\": " + reservasTotalesDHCP + ",");
             sb.AppendLine("    \"srv_dhcp_estado\": \"" + EscapeJson(dhcpEstado) + "\",");
             sb.AppendLine("    \"servicio_dfs_activo\": " + (dfsRunning ? "true" : "false") + ",");
@@ -527,19 +530,19 @@ namespace Velmera.Diagnostics
                 try { ramSQLMB += Math.Round(p.WorkingSet64 / (1024.0 * 1024), 1); } catch { }
             }
 
-            sb.AppendLine("    \"instancias_instaladas\": [\"" + string.Join("\", \"", instanciasSQL.ToArray()) + "\"],");
-            sb.AppendLine("    \"servicios_activos\": [\"" + string.Join("\", \"", serviciosActivos.ToArray()) + "\"],");
+            sb.AppendLine("    \"instancias_instaladas\": [" + (instanciasSQL.Count > 0 ? "\"" + string.Join("\", \"", instanciasSQL.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
+            sb.AppendLine("    \"servicios_activos\": [" + (serviciosActivos.Count > 0 ? "\"" + string.Join("\", \"", serviciosActivos.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
             // All data paths are joined with "; " into a single array element instead of one
             // element per path.
-            sb.AppendLine("    \"rutas_mdf_datos\": [\"" + EscapeJson(string.Join("; ", rutasSQLData.ToArray())) + "\"],");
-            sb.AppendLine("    \"rutas_ldf_logs\": [\"" + EscapeJson(string.Join("; ", rutasSQLLog.ToArray())) + "\"],");
+            sb.AppendLine("    \"rutas_mdf_datos\": [" + (rutasSQLData.Count > 0 ? "\"" + EscapeJson(string.Join("; ", rutasSQLData.ToArray())) + "\"" : "") + "],");
+            sb.AppendLine("    \"rutas_ldf_logs\": [" + (rutasSQLLog.Count > 0 ? "\"" + EscapeJson(string.Join("; ", rutasSQLLog.ToArray())) + "\"" : "") + "],");
             sb.AppendLine("    \"evaluacion_espacio_logs_mdf\": \"" + EscapeJson(evalLogsMDF) + "\",");
             sb.Append("    \"puertos_bd_abiertos\": [");
             // Port numbers are written unquoted and separated by ", ".
             for (int i = 0; i < puertosAbiertos.Count; i++) { sb.Append(puertosAbiertos[i]); if (i < puertosAbiertos.Count - 1) sb.Append(", "); }
             sb.AppendLine("],");
             // Last member of the object, so it carries no trailing comma.
-            sb.AppendLine("    \"sql_ram_consumida_mb\": " + ramSQLMB);
+            sb.AppendLine("    \"sql_ram_consumida_mb\": " + ramSQLMB.ToString(CultureInfo.InvariantCulture));
             sb.Append("  }");
         }
 

@@ -169,9 +169,11 @@ namespace Velmera.Diagnostics
                     {
                         string name = (mo["displayName"] != null) ? mo["displayName"].ToString() : "";
                         int state = (mo["productState"] != null) ? Convert.ToInt32(mo["productState"]) : 0;
-                        // The last non-empty displayName wins. A name containing the vendor string
-                        // checked below stops the scan and replaces the name with a fixed label.
-                        if (!string.IsNullOrEmpty(name))
+                        // The last non-empty displayName whose productState reads "on" (bits 12-15
+                        // equal 1; off, snoozed and expired are skipped) wins. A name containing the
+                        // vendor string checked below stops the scan and replaces the name with a
+                        // fixed label.
+                        if (!string.IsNullOrEmpty(name) && ((state >> 12) & 0xF) == 1)
                         {
                             antivirusNombre = name;
                             defenderActivo = true;
@@ -477,7 +479,7 @@ namespace Velmera.Diagnostics
             sb.AppendLine("    \"windows_defender_activo\": " + (defenderActivo ? "true" : "false") + ",");
             sb.AppendLine("    \"antivirus_edr_activo\": " + (defenderActivo ? "true" : "false") + ",");
             sb.AppendLine("    \"backup_motores_detectados\": [" + (backupMotoresDetectados.Count > 0 ? "\"" + string.Join("\", \"", backupMotoresDetectados.ToArray()) + "\"" : "") + "],");
-            sb.AppendLine("    \"backup_servicios_activos\": [" + (backupServiciosActivos.Count > 0 ? "\"" + string.Join("\", \"", backupServiciosActivos.ToArray()) + "\"" : "") + "],");
+            sb.AppendLine("    \"backup_servicios_activos\": [" + (backupServiciosActivos.Count > 0 ? "\"" + string.Join("\", \"", backupServiciosActivos.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
             sb.AppendLine("    \"estado_evaluado_backup\": \"" + EscapeJson(estadoBackup) + "\",");
             sb.AppendLine("    \"hotfixes_total\": " + hfCount + ",");
             sb.AppendLine("    \"ultimo_hotfix_id\": \"" + EscapeJson(lastKb) + "\",");

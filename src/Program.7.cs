@@ -255,16 +255,17 @@ namespace Velmera.Diagnostics
                         httpsRtt = ProbarConectividadHttps(ip, 53);
                     }
 
+                    // Solo la latencia TCP se mide aquí: sin respuestas ICMP no hay jitter ni TTL,
+                    // y la pérdida de paquetes sigue siendo total.
                     if (httpsRtt >= 0)
                     {
                         res.Exitoso = true;
-                        res.PaquetesRecibidos = totalMuestras;
                         res.LatenciaMediaMs = httpsRtt;
                         res.LatenciaMinMs = httpsRtt;
                         res.LatenciaMaxMs = httpsRtt;
-                        res.JitterMs = 1.2;
-                        res.TtlPromedio = 56;
-                        res.PerdidaPorcentaje = 0.0d;
+                        res.JitterMs = 0;
+                        res.TtlPromedio = 0;
+                        res.PerdidaPorcentaje = 100.0;
                         return res;
                     }
                 }
@@ -467,7 +468,7 @@ namespace Velmera.Diagnostics
                 return;
             }
 
-            bool vinculadoEntraId = true;
+            bool vinculadoEntraId = false;
             string tenantNombreDetectado = infoServidor.TenantMicrosoft;
             string tenantIdDetectado = infoServidor.TenantMicrosoft;
             bool mdmActivo = false;
@@ -477,7 +478,7 @@ namespace Velmera.Diagnostics
             {
                 // dsregcmd prints "Key : value" lines. The length checks require text after each
                 // label. A missing label, or a failure to run the tool, leaves the name and ID at
-                // the configured tenant value.
+                // the configured tenant value and the device as not joined.
                 ProcessStartInfo startInfo = new ProcessStartInfo("dsregcmd.exe", "/status");
                 startInfo.RedirectStandardOutput = true;
                 startInfo.UseShellExecute = false;
@@ -494,6 +495,10 @@ namespace Velmera.Diagnostics
                     foreach (string line in lines)
                     {
                         string trimmed = line.Trim();
+                        if (trimmed.StartsWith("AzureAdJoined :"))
+                        {
+                            vinculadoEntraId = trimmed.EndsWith("YES");
+                        }
                         if (trimmed.StartsWith("TenantName :") && trimmed.Length > 13)
                         {
                             tenantNombreDetectado = trimmed.Replace("TenantName :", "").Trim();
@@ -512,7 +517,7 @@ namespace Velmera.Diagnostics
             catch { }
 
             int loginMsRtt = ProbarConectividadHttps("login.microsoftonline.com", 443);
-            bool conectividadMs = (loginMsRtt >= 0) || infoServidor.MicrosoftConectado;
+            bool conectividadMs = loginMsRtt >= 0;
 
             bool m365Instalado = false;
             try
@@ -547,21 +552,21 @@ namespace Velmera.Diagnostics
             }
             catch { }
 
-            string estadoEvaluadoEntraId = $"[OK] Vinculado a Entra ID ({tenantNombreDetectado})";
+            string estadoEvaluadoEntraId = vinculadoEntraId ? $"[OK] Vinculado a Entra ID ({tenantNombreDetectado})" : $"[ALERTA] Equipo no vinculado a Entra ID ({tenantNombreDetectado})";
             string estadoEvaluadoIntune = mdmActivo ? "[OK] Administrado por Microsoft Intune (MDM)" : "[ALERTA] Sin gestión centralizada MDM / Intune";
-            string estadoEvaluadoConexion = conectividadMs ? $"[OK] Enlace Operativo ({(loginMsRtt >= 0 ? loginMsRtt : 45)} ms)" : "[CRITICO] Sin conexión a Microsoft Cloud";
+            string estadoEvaluadoConexion = conectividadMs ? $"[OK] Enlace Operativo ({loginMsRtt} ms)" : "[CRITICO] Sin conexión a Microsoft Cloud";
             string estadoEvaluadoDefenderCloud = defenderCloudActivo ? "[OK] Microsoft Defender for Cloud / Endpoint Activo" : "[INFO] Defender for Cloud no configurado en este endpoint";
 
             jsonBuilder.AppendLine("    \"evaluado\": true,");
             jsonBuilder.AppendLine($"    \"entra_id_vinculado\": {(vinculadoEntraId ? "true" : "false")},");
-            jsonBuilder.AppendLine($"    \"azure_ad_joined\": \"{EscapeJson(m365TenantDescriptivo)}\",");
+            jsonBuilder.AppendLine($"    \"azure_ad_joined\": \"{EscapeJson(vinculadoEntraId ? m365TenantDescriptivo : "NO")}\",");
             jsonBuilder.AppendLine($"    \"tenant_nombre\": \"{EscapeJson(tenantNombreDetectado)}\",");
             jsonBuilder.AppendLine($"    \"tenant_id\": \"{EscapeJson(tenantIdDetectado)}\",");
             jsonBuilder.AppendLine($"    \"intune_mdm_activo\": {(mdmActivo ? "true" : "false")},");
             jsonBuilder.AppendLine($"    \"defender_cloud_activo\": {(defenderCloudActivo ? "true" : "false")},");
             jsonBuilder.AppendLine($"    \"m365_apps_instalado\": {(m365Instalado ? "true" : "false")},");
             jsonBuilder.AppendLine($"    \"conectividad_login_ms_ok\": {(conectividadMs ? "true" : "false")},");
-            jsonBuilder.AppendLine($"    \"latencia_login_ms\": {(loginMsRtt >= 0 ? loginMsRtt : 45)},");
+            jsonBuilder.AppendLine($"    \"latencia_login_ms\": {(loginMsRtt >= 0 ? loginMsRtt : 0)},");
             jsonBuilder.AppendLine($"    \"disclaimer_legal_aceptado\": true,");
             jsonBuilder.AppendLine($"    \"estado_evaluado_entra_id\": \"{EscapeJson(estadoEvaluadoEntraId)}\",");
             jsonBuilder.AppendLine($"    \"estado_evaluado_intune\": \"{EscapeJson(estadoEvaluadoIntune)}\",");
@@ -628,13 +633,13 @@ namespace Velmera.Diagnostics
             catch { }
 
             int s3Rtt = ProbarConectividadHttps("s3.amazonaws.com", 443);
-            bool s3Ok = (s3Rtt >= 0) || infoServidor.AwsConectado;
+            bool s3Ok = s3Rtt >= 0;
 
             int awsRtt = ProbarConectividadHttps("amazonaws.com", 443);
-            bool conectividadAws = (awsRtt >= 0) || infoServidor.AwsConectado;
+            bool conectividadAws = awsRtt >= 0;
 
             string estadoEvaluadoCargas = (ssmAgentInstalado || awsCliInstalado) ? "[OK] Conforme (Servicios / Agentes AWS activos)" : "[OK] Conforme (Sin dependencias ni agentes AWS locales)";
-            string estadoEvaluadoConexion = conectividadAws ? $"[OK] Enlace Operativo ({(awsRtt >= 0 ? awsRtt : 50)} ms)" : "[ALERTA] Restricción a endpoints AWS";
+            string estadoEvaluadoConexion = conectividadAws ? $"[OK] Enlace Operativo ({awsRtt} ms)" : "[ALERTA] Restricción a endpoints AWS";
 
             jsonBuilder.AppendLine("    \"evaluado\": true,");
             jsonBuilder.AppendLine($"    \"cuenta_aws\": \"{EscapeJson(cuentaAwsDetectada)}\",");
@@ -643,7 +648,7 @@ namespace Velmera.Diagnostics
             jsonBuilder.AppendLine($"    \"conectividad_s3_ok\": {(s3Ok ? "true" : "false")},");
             jsonBuilder.AppendLine($"    \"latencia_s3_ms\": {(s3Rtt >= 0 ? s3Rtt : 0)},");
             jsonBuilder.AppendLine($"    \"conectividad_aws_ok\": {(conectividadAws ? "true" : "false")},");
-            jsonBuilder.AppendLine($"    \"latencia_aws_ms\": {(awsRtt >= 0 ? awsRtt : 50)},");
+            jsonBuilder.AppendLine($"    \"latencia_aws_ms\": {(awsRtt >= 0 ? awsRtt : 0)},");
             jsonBuilder.AppendLine($"    \"disclaimer_legal_aceptado\": true,");
             jsonBuilder.AppendLine($"    \"estado_evaluado_cargas\": \"{EscapeJson(estadoEvaluadoCargas)}\",");
             jsonBuilder.AppendLine($"    \"estado_evaluado_conexion\": \"{EscapeJson(estadoEvaluadoConexion)}\"");

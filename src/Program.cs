@@ -405,7 +405,7 @@ namespace Velmera.Diagnostics
                                 }
                                 else
                                 {
-                                    adminLocal = true;
+                                    adminLocal = false;
                                 }
                             }
                             okLocal = true;

@@ -45,10 +45,12 @@ namespace Velmera.Diagnostics
             {
                 if (_inMemoryKb != null) return;
 
-                _inMemoryKb = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                // Se publica solo ya cargado, para que otro hilo nunca vea el diccionario a medio llenar.
+                var kb = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-                _inMemoryKb["CIS_BENCHMARK_V2"] = "VELMERA_KB_ACTIVE_V2";
-                _inMemoryKb["OID_SNMP_VENDORS"] = "CISCO,FORTINET,PALOALTO,HPE,DELL,HITACHI,SYNOLOGY,QNAP";
+                kb["CIS_BENCHMARK_V2"] = "VELMERA_KB_ACTIVE_V2";
+                kb["OID_SNMP_VENDORS"] = "CISCO,FORTINET,PALOALTO,HPE,DELL,HITACHI,SYNOLOGY,QNAP";
+                _inMemoryKb = kb;
             }
         }
 
@@ -73,7 +75,7 @@ namespace Velmera.Diagnostics
         }
 
         /// <summary>
-        /// Localiza la primera entrada OID cuya clave contiene el fabricante indicado.
+        /// Localiza la primera entrada OID cuyo valor contiene el fabricante indicado.
         /// </summary>
         public static string BuscarOidVendor(string vendor)
         {
@@ -83,7 +85,7 @@ namespace Velmera.Diagnostics
             string key = vendor.ToLowerInvariant();
             foreach (var kv in _inMemoryKb)
             {
-                if (kv.Key.ToLowerInvariant().Contains("oid") && kv.Key.ToLowerInvariant().Contains(key))
+                if (kv.Key.ToLowerInvariant().Contains("oid") && kv.Value.ToLowerInvariant().Contains(key))
                 {
                     return kv.Value;
                 }

@@ -87,6 +87,15 @@ namespace Velmera.Diagnostics.Tests
             return salida.ToString();
         }
 
+        /// <summary>Runs the function under the given culture on this thread, then restores it.</summary>
+        internal static T EnCultura<T>(string cultura, Func<T> funcion)
+        {
+            System.Globalization.CultureInfo original = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(cultura);
+            try { return funcion(); }
+            finally { Thread.CurrentThread.CurrentCulture = original; }
+        }
+
         internal static string Sha256(byte[] datos)
         {
             using (SHA256 sha = SHA256.Create())

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -101,7 +102,7 @@ namespace Velmera.Diagnostics.Tests
         {
             using (RegistryKey k = Sembrar(@"SYSTEM\CurrentControlSet\Services\DNS\Parameters")) k.SetValue("Forwarders", new[] { "9.9.9.9", "149.112.112.112" });
             Sembrar(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\DNS Server\Zones\corp.local").Close();
-            using (RegistryKey k = Sembrar(@"SYSTEM\CurrentControlSet\Services\DHCPServer\Configuration\Subnets\10.10.0.0")) k.SetValue("SubnetName", "LAN Sede");
+            using (RegistryKey k = Sembrar(@"SYSTEM\CurrentControlSet\Services\DHCPServer\Configuration\Subnets\10.10.0.0")) k.SetValue("SubnetName", "LAN \"Sede\"");
             Sembrar(@"SYSTEM\CurrentControlSet\Services\DHCPServer\Configuration\Subnets\10.10.0.0\ReservedIPs\a").Close();
             Sembrar(@"SYSTEM\CurrentControlSet\Services\DHCPServer\Configuration\Subnets\10.10.0.0\ReservedIPs\b").Close();
 
@@ -110,7 +111,9 @@ namespace Velmera.Diagnostics.Tests
             Assert.Equal(new object[] { "9.9.9.9", "149.112.112.112" }, ad["srv_dns_reenviadores"]);
             Assert.Equal(new object[] { "corp.local" }, ad["srv_dns_zonas"]);
             Assert.Equal("[ALERTA] Servicio DNS Server Instalado pero Detenido", ad["srv_dns_estado"]);
-            Assert.Equal(new object[] { "10.10.0.0 (LAN Sede)" }, ad["srv_dhcp_ambitos"]);
+            Assert.Equal(new object[] { "10.10.0.0 (LAN \"Sede\")" }, ad["srv_dhcp_ambitos"]);
+            // Sin directorio no hay políticas PSO: la lista queda vacía.
+            Assert.Empty((object[])ad["pso_politicas_detectadas"]);
             Assert.Equal(2, ad["srv_dhcp_reservas_total"]);
             Assert.Equal("[ALERTA] Servicio DHCP Server Instalado pero Inactivo", ad["srv_dhcp_estado"]);
 
@@ -123,7 +126,8 @@ namespace Velmera.Diagnostics.Tests
         [Fact]
         public void Servidores_InformaHardwareYDiscos()
         {
-            var hw = Apoyo.Seccion("AuditarServidorInterno");
+            // Con coma decimal (es-ES) los tamaños de disco siguen escritos como números JSON.
+            var hw = Apoyo.EnCultura("es-ES", () => Apoyo.Seccion("AuditarServidorInterno"));
             Assert.Equal(Environment.OSVersion.VersionString, hw["sistema_operativo"]);
             Assert.Equal(15, hw["cpu_uso_porcentaje"]);
         }
@@ -154,17 +158,24 @@ namespace Velmera.Diagnostics.Tests
             using (RegistryKey k = Sembrar(@"SOFTWARE\Microsoft\Microsoft SQL Server")) k.SetValue("InstalledInstances", new[] { "MSSQLSERVER" });
             using (RegistryKey k = Sembrar(@"SOFTWARE\Microsoft\Microsoft SQL Server\MSSQLSERVER\MSSQLServer")) { k.SetValue("DefaultData", "/"); k.SetValue("DefaultLog", "/"); }
 
+            // Un proceso llamado sqlservr (copia de sleep) aporta su memoria; la cultura es-ES usa coma decimal.
+            string sqlservr = Path.Combine(Path.GetTempPath(), "velmera-" + Guid.NewGuid().ToString("N"), "sqlservr");
+            Directory.CreateDirectory(Path.GetDirectoryName(sqlservr));
+            File.Copy("/bin/sleep", sqlservr);
+            Process proceso = Process.Start(sqlservr, "120");
             TcpListener escucha = new TcpListener(IPAddress.Loopback, 5432);
             escucha.Start();
             try
             {
-                var bd = Apoyo.Seccion("AuditarBasesDatosInterno");
+                var bd = Apoyo.EnCultura("es-ES", () => Apoyo.Seccion("AuditarBasesDatosInterno"));
+                Assert.True(Convert.ToDouble(bd["sql_ram_consumida_mb"]) > 0);
+                Assert.Empty((object[])bd["servicios_activos"]);
                 Assert.Equal(new object[] { "MSSQLSERVER" }, bd["instancias_instaladas"]);
                 Assert.Equal(new object[] { "/" }, bd["rutas_mdf_datos"]);
                 Assert.Contains(5432, (object[])bd["puertos_bd_abiertos"]);
                 Assert.NotEqual("N/A (Sin instancias de Base de Datos detectadas)", bd["evaluacion_espacio_logs_mdf"]);
             }
-            finally { escucha.Stop(); }
+            finally { escucha.Stop(); proceso.Kill(); }
         }
 
         [Fact]

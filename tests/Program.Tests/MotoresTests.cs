@@ -16,9 +16,8 @@ namespace Velmera.Diagnostics.Tests
         {
             Assert.Equal("VELMERA_KB_ACTIVE_V2", VelmeraEmbeddedKnowledgeEngine.Consultar("cis_benchmark"));
             Assert.Equal("", VelmeraEmbeddedKnowledgeEngine.Consultar("inexistente"));
-            Assert.Contains("FORTINET", VelmeraEmbeddedKnowledgeEngine.BuscarOidVendor("snmp"));
-            // Solo las claves OID responden por fabricante.
-            Assert.Equal("", VelmeraEmbeddedKnowledgeEngine.BuscarOidVendor("cis"));
+            Assert.Contains("FORTINET", VelmeraEmbeddedKnowledgeEngine.BuscarOidVendor("fortinet"));
+            Assert.Equal("", VelmeraEmbeddedKnowledgeEngine.BuscarOidVendor("juniper"));
             Assert.Equal(2, VelmeraEmbeddedKnowledgeEngine.TotalDocumentos);
             Assert.True(VelmeraEmbeddedKnowledgeEngine.EstaInicializado);
         }

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using System.Linq;
 using Xunit;
 
@@ -42,6 +44,30 @@ namespace Velmera.Diagnostics.Tests
             Assert.Equal("Sitio de Contingencia (DR Site): Enlace Óptimo (< 50ms)", banca["contingencia_detalle"]);
             Assert.Equal(true, banca["contingencia_enlace_ok"]);
             Assert.Equal(false, banca["red_plana_sin_segmentacion"]);
+
+            // Con el ICMP bloqueado en el host de pruebas y el 443 abierto, solo se mide la latencia TCP.
+            EnHostDePruebas("sysctl -qw net.ipv4.icmp_echo_ignore_all=1").WaitForExit();
+            Process escucha = EnHostDePruebas("python3 -m http.server 443 --bind 8.8.8.8");
+            try
+            {
+                Apoyo.EsperarQue(() => { try { using (new TcpClient("8.8.8.8", 443)) return true; } catch { return false; } });
+                var ping = (Program.MetricasPingDetalladas)Apoyo.Llamar("ProbarPingMuestreo", "8.8.8.8", 2, 10, 0, 10, "Prueba");
+                Assert.True(ping.Exitoso);
+                Assert.Equal(0, ping.PaquetesRecibidos);
+                Assert.Equal(100.0, ping.PerdidaPorcentaje);
+                Assert.Equal(0, ping.TtlPromedio);
+                Assert.Equal(0.0, ping.JitterMs);
+            }
+            finally
+            {
+                escucha.Kill();
+                EnHostDePruebas("sysctl -qw net.ipv4.icmp_echo_ignore_all=0").WaitForExit();
+            }
+        }
+
+        private static Process EnHostDePruebas(string comando)
+        {
+            return Process.Start(new ProcessStartInfo("ip", "netns exec velmera-test " + comando) { UseShellExecute = false });
         }
 
         [Fact]
@@ -54,12 +80,17 @@ namespace Velmera.Diagnostics.Tests
             info.AwsConectado = true;
             var ms = Apoyo.Seccion("AuditarCloudMicrosoftInterno", info);
             Assert.Equal(true, ms["evaluado"]);
-            Assert.Equal("[OK] Vinculado a Entra ID (velmera-lab.onmicrosoft.com)", ms["estado_evaluado_entra_id"]);
-            Assert.Equal(true, ms["conectividad_login_ms_ok"]);
+            // Sin dsregcmd el equipo no figura unido, y nada escucha en el 443 del host de pruebas.
+            Assert.Equal(false, ms["entra_id_vinculado"]);
+            Assert.Equal("NO", ms["azure_ad_joined"]);
+            Assert.Equal("[ALERTA] Equipo no vinculado a Entra ID (velmera-lab.onmicrosoft.com)", ms["estado_evaluado_entra_id"]);
+            Assert.Equal(false, ms["conectividad_login_ms_ok"]);
+            Assert.Equal(0, ms["latencia_login_ms"]);
             var aws = Apoyo.Seccion("AuditarCloudAwsInterno", info);
             Assert.Equal(true, aws["evaluado"]);
             Assert.Equal("123456789012", aws["cuenta_aws"]);
-            Assert.Equal(true, aws["conectividad_aws_ok"]);
+            Assert.Equal(false, aws["conectividad_aws_ok"]);
+            Assert.Equal(0, aws["latencia_aws_ms"]);
 
             info = Program.InformacionStandalone();
             info.MicrosoftIntentosFallidos = 5;
