@@ -405,7 +405,7 @@ namespace Velmera.Diagnostics
                                 }
                                 else
                                 {
-                                    adminLocal = false;
+                                    adminLocal = true;
                                 }
                             }
                             okLocal = true;
