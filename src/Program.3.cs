@@ -89,8 +89,9 @@ namespace Velmera.Diagnostics
             // Split the decimal hours back into whole units. For example, 5.25 h gives h=5, the
             // remaining 0.25 h rounds to 900 s, so m=15 and s=0.
             int h = (int)uptimeHoras;
-            int m = (int)Math.Round((uptimeHoras - (double)h) * 3600.0) / 60;
-            int s = (int)Math.Round((uptimeHoras - (double)h) * 3600.0) % 60;
+            int restoSegundos = (int)Math.Round((uptimeHoras - (double)h) * 3600.0);
+            int m = restoSegundos / 60;
+            int s = restoSegundos % 60;
             string tiempoFormateado = string.Format("{0} horas, {1} minutos, {2} segundos", h, m, s);
 
             StringBuilder jsonBuilder = new StringBuilder();

@@ -331,7 +331,7 @@ namespace Velmera.Diagnostics
 
             sb.AppendLine("    \"dominio_detectado\": \"" + EscapeJson(dominio) + "\",");
             sb.AppendLine("    \"pso_politicas_total\": " + totalPSOs + ",");
-            sb.AppendLine("    \"pso_politicas_detectadas\": [" + (listaPSOs.Count > 0 ? "\"" + string.Join("\", \"", listaPSOs.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
+            sb.AppendLine("    \"pso_politicas_detectadas\": " + JsonArregloTextos(listaPSOs) + ",");
             
             sb.AppendLine("    \"unido_a_dominio\": " + (adHabilitado ? "true" : "false") + ",");
             sb.AppendLine("    \"es_controlador_dominio\": " + (esControladorDominio ? "true" : "false") + ",");
@@ -340,13 +340,13 @@ namespace Velmera.Diagnostics
             sb.AppendLine("    \"servicio_dns_activo\": " + (dnsRunning ? "true" : "false") + ",");
             sb.AppendLine("    \"srv_dns_instalado\": " + (dnsServiceInstalled ? "true" : "false") + ",");
             sb.AppendLine("    \"srv_dns_activo\": " + (dnsRunning ? "true" : "false") + ",");
-            sb.AppendLine("    \"srv_dns_reenviadores\": [" + (forwarders.Count > 0 ? "\"" + string.Join("\", \"", forwarders.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
-            sb.AppendLine("    \"srv_dns_zonas\": [" + (dnsZones.Count > 0 ? "\"" + string.Join("\", \"", dnsZones.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
+            sb.AppendLine("    \"srv_dns_reenviadores\": " + JsonArregloTextos(forwarders) + ",");
+            sb.AppendLine("    \"srv_dns_zonas\": " + JsonArregloTextos(dnsZones) + ",");
             sb.AppendLine("    \"srv_dns_estado\": \"" + EscapeJson(dnsEstado) + "\",");
             sb.AppendLine("    \"servicio_dhcp_activo\": " + (dhcpRunning ? "true" : "false") + ",");
             sb.AppendLine("    \"srv_dhcp_instalado\": " + (dhcpServiceInstalled ? "true" : "false") + ",");
             sb.AppendLine("    \"srv_dhcp_activo\": " + (dhcpRunning ? "true" : "false") + ",");
-            sb.AppendLine("    \"srv_dhcp_ambitos\": [" + (ambitosDHCP.Count > 0 ? "\"" + string.Join("\", \"", ambitosDHCP.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
+            sb.AppendLine("    \"srv_dhcp_ambitos\": " + JsonArregloTextos(ambitosDHCP) + ",");
             sb.AppendLine("    \"srv_dhcp_reservas_total\": " + reservasTotalesDHCP + ",");
             sb.AppendLine("    \"srv_dhcp_estado\": \"" + EscapeJson(dhcpEstado) + "\",");
             sb.AppendLine("    \"servicio_dfs_activo\": " + (dfsRunning ? "true" : "false") + ",");
@@ -530,8 +530,8 @@ namespace Velmera.Diagnostics
                 try { ramSQLMB += Math.Round(p.WorkingSet64 / (1024.0 * 1024), 1); } catch { }
             }
 
-            sb.AppendLine("    \"instancias_instaladas\": [" + (instanciasSQL.Count > 0 ? "\"" + string.Join("\", \"", instanciasSQL.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
-            sb.AppendLine("    \"servicios_activos\": [" + (serviciosActivos.Count > 0 ? "\"" + string.Join("\", \"", serviciosActivos.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
+            sb.AppendLine("    \"instancias_instaladas\": " + JsonArregloTextos(instanciasSQL) + ",");
+            sb.AppendLine("    \"servicios_activos\": " + JsonArregloTextos(serviciosActivos) + ",");
             // All data paths are joined with "; " into a single array element instead of one
             // element per path.
             sb.AppendLine("    \"rutas_mdf_datos\": [" + (rutasSQLData.Count > 0 ? "\"" + EscapeJson(string.Join("; ", rutasSQLData.ToArray())) + "\"" : "") + "],");

@@ -478,8 +478,8 @@ namespace Velmera.Diagnostics
             // only Defender.
             sb.AppendLine("    \"windows_defender_activo\": " + (defenderActivo ? "true" : "false") + ",");
             sb.AppendLine("    \"antivirus_edr_activo\": " + (defenderActivo ? "true" : "false") + ",");
-            sb.AppendLine("    \"backup_motores_detectados\": [" + (backupMotoresDetectados.Count > 0 ? "\"" + string.Join("\", \"", backupMotoresDetectados.ToArray()) + "\"" : "") + "],");
-            sb.AppendLine("    \"backup_servicios_activos\": [" + (backupServiciosActivos.Count > 0 ? "\"" + string.Join("\", \"", backupServiciosActivos.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "],");
+            sb.AppendLine("    \"backup_motores_detectados\": " + JsonArregloTextos(backupMotoresDetectados) + ",");
+            sb.AppendLine("    \"backup_servicios_activos\": " + JsonArregloTextos(backupServiciosActivos) + ",");
             sb.AppendLine("    \"estado_evaluado_backup\": \"" + EscapeJson(estadoBackup) + "\",");
             sb.AppendLine("    \"hotfixes_total\": " + hfCount + ",");
             sb.AppendLine("    \"ultimo_hotfix_id\": \"" + EscapeJson(lastKb) + "\",");

@@ -439,6 +439,14 @@ namespace Velmera.Diagnostics
         }
 
         /// <summary>
+        /// JSON array of the escaped texts, separated by ", "; an empty list gives [].
+        /// </summary>
+        private static string JsonArregloTextos(List<string> valores)
+        {
+            return "[" + (valores.Count > 0 ? "\"" + string.Join("\", \"", valores.ConvertAll(EscapeJson).ToArray()) + "\"" : "") + "]";
+        }
+
+        /// <summary>
         /// Writes the "diagnostico_cloud_microsoft" member with no trailing comma or newline, so
         /// the caller owns the separators. The member is written as not evaluated unless a tenant
         /// is set and MicrosoftConectado is true.
