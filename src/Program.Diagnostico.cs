@@ -23,10 +23,6 @@ namespace Velmera.Diagnostics
         // ==========================================================
         private static void EjecutarDiagnosticoEspecifico(string categoria, string codigoReporte, string perfilEmpresa, string empresaCliente, InformacionServidorAuditado infoServidor)
         {
-            
-
-            Console.ForegroundColor = ConsoleColor.Cyan;
-            
             Console.ForegroundColor = ConsoleColor.Cyan;
             Console.WriteLine("\n================================================================================");
             Console.ForegroundColor = ConsoleColor.Yellow;
@@ -89,7 +85,7 @@ namespace Velmera.Diagnostics
             // Split the decimal hours back into whole units. For example, 5.25 h gives h=5, the
             // remaining 0.25 h rounds to 900 s, so m=15 and s=0.
             int h = (int)uptimeHoras;
-            int restoSegundos = (int)Math.Round((uptimeHoras - (double)h) * 3600.0);
+            int restoSegundos = (int)Math.Round((uptimeHoras - h) * 3600.0);
             int m = restoSegundos / 60;
             int s = restoSegundos % 60;
             string tiempoFormateado = string.Format("{0} horas, {1} minutos, {2} segundos", h, m, s);
@@ -214,8 +210,8 @@ namespace Velmera.Diagnostics
             // The timestamp below uses the 12-hour "hh" format with no AM/PM designator. This
             // suffix keeps 02-05 in the morning and 02-05 in the afternoon from producing the same
             // name.
-            string marcaTiempoArchivo = DateTime.Now.Hour >= 12 ? "pm" : "am";
-            string nombreOfuscado = DateTime.Now.ToString("yyyy-MM-dd_hh-mm") + marcaTiempoArchivo;
+            string horaSufijo = DateTime.Now.Hour >= 12 ? "pm" : "am";
+            string fechaArchivo = DateTime.Now.ToString("yyyy-MM-dd_hh-mm") + horaSufijo;
             string prefijoCliente = LimpiarNombreArchivo(empresaCliente);
             // Use the machine name when the client name is empty after cleaning, so the file name
             // never starts with an empty prefix.
@@ -246,7 +242,7 @@ namespace Velmera.Diagnostics
                 hashFirma = hashCompleto.Substring(0, 8);
             }
 
-            string nombreArchivo = string.Format("{0}_Diagnostico_{1}_{2}_HASH_{3}.dll", prefijoCliente, codigoReporte, nombreOfuscado, hashFirma);
+            string nombreArchivo = string.Format("{0}_Diagnostico_{1}_{2}_HASH_{3}.dll", prefijoCliente, codigoReporte, fechaArchivo, hashFirma);
             string rutaDestino = SolicitarCarpetaDestino();
             string outputPath = Path.Combine(rutaDestino, nombreArchivo);
             

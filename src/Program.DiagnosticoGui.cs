@@ -77,7 +77,7 @@ namespace Velmera.Diagnostics
             // A missing domain or the "STANDALONE" marker falls back to the logon domain of the
             // current Windows user.
             string dominioUsuarioStr = string.IsNullOrEmpty(infoServidor.DominioAD) || infoServidor.DominioAD == "STANDALONE" ? Environment.UserDomainName : infoServidor.DominioAD;
-            string dUsuarioDetectado = string.Format("{0}\\{1}", dominioUsuarioStr, Environment.UserName);
+            string dominioUsuario = string.Format("{0}\\{1}", dominioUsuarioStr, Environment.UserName);
             string nombreSO_Detectado = ObtenerNombreSO();
             double uptimeHorasDecimal = 0;
             try
@@ -118,7 +118,7 @@ namespace Velmera.Diagnostics
             sbJson.AppendLine("    \"tiempo_actividad\": \"" + EscapeJson(tiempoActividadLegible) + "\",");
             sbJson.AppendLine("    \"equipo_nombre\": \"" + EscapeJson(Environment.MachineName) + "\",");
             sbJson.AppendLine("    \"usuario_actual\": \"" + EscapeJson(Environment.UserName) + "\",");
-            sbJson.AppendLine("    \"dominio_usuario\": \"" + EscapeJson(dUsuarioDetectado) + "\",");
+            sbJson.AppendLine("    \"dominio_usuario\": \"" + EscapeJson(dominioUsuario) + "\",");
             sbJson.AppendLine("    \"dominio_ad\": \"" + EscapeJson(infoServidor.DominioAD) + "\",");
             sbJson.AppendLine("    \"rol_servidor\": \"" + EscapeJson(infoServidor.RolServidor) + "\",");
             sbJson.AppendLine("    \"tipo_despliegue\": \"" + EscapeJson(infoServidor.TipoDespliegue) + "\",");
@@ -142,7 +142,7 @@ namespace Velmera.Diagnostics
             bool runCloudMicrosoft = categoria.IndexOf("CLOUD", StringComparison.OrdinalIgnoreCase) >= 0 || categoria.IndexOf("CLOUD_MS", StringComparison.OrdinalIgnoreCase) >= 0 || categoria == "TODO";
             bool runCloudAws = categoria.IndexOf("CLOUD", StringComparison.OrdinalIgnoreCase) >= 0 || categoria.IndexOf("CLOUD_AWS", StringComparison.OrdinalIgnoreCase) >= 0 || categoria == "TODO";
 
-            // PASO 1: INICIALIZACIÓN Y BARRA DE PROGRESO (5%)
+            // INICIALIZACIÓN Y BARRA DE PROGRESO (5%)
             ActualizarBarraProgreso(5, "Iniciando análisis forense de infraestructura...");
 
             // Every section is followed by a comma. The last three sections add one only when a
@@ -160,7 +160,7 @@ namespace Velmera.Diagnostics
             // "hh" is the 12-hour clock, so the am/pm suffix is taken from the 24-hour Hour. At
             // 15:07 the stamp ends in "_03-07pm".
             string horaSufijo = DateTime.Now.Hour >= 12 ? "pm" : "am";
-            string fechaCarpeta = DateTime.Now.ToString("yyyy-MM-dd_hh-mm") + horaSufijo;
+            string fechaArchivo = DateTime.Now.ToString("yyyy-MM-dd_hh-mm") + horaSufijo;
 
             string empresaSegura = LimpiarNombreArchivo(empresaCliente);
             // If cleaning leaves nothing, the machine name is used so the file name never starts
@@ -170,7 +170,7 @@ namespace Velmera.Diagnostics
             byte[] cifradoPayload = VelmeraSecurityEngine.EncryptPayload(sbJson.ToString(), false);
             
             sha256FullHash = "";
-            string hex8Jitter = "";
+            string hashFirma = "";
             using (System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create())
             {
                 // The hash covers the encrypted bytes written to disk, not the plain JSON. The
@@ -182,10 +182,10 @@ namespace Velmera.Diagnostics
                     sbHex.Append(hashBytes[i].ToString("X2"));
                 }
                 sha256FullHash = sbHex.ToString();
-                hex8Jitter = sha256FullHash.Substring(0, 8);
+                hashFirma = sha256FullHash.Substring(0, 8);
             }
             
-            string xbDllName;
+            string nombreArchivo;
             if (!string.IsNullOrEmpty(nombreArchivoDestino))
             {
                 string baseSelected = System.IO.Path.GetFileNameWithoutExtension(nombreArchivoDestino);
@@ -194,16 +194,16 @@ namespace Velmera.Diagnostics
                 // extension included.
                 if (!baseSelected.Contains("_HASH_"))
                 {
-                    xbDllName = string.Format("{0}_HASH_{1}.dll", baseSelected, hex8Jitter);
+                    nombreArchivo = string.Format("{0}_HASH_{1}.dll", baseSelected, hashFirma);
                 }
                 else
                 {
-                    xbDllName = nombreArchivoDestino;
+                    nombreArchivo = nombreArchivoDestino;
                 }
             }
             else
             {
-                xbDllName = string.Format("{0}_Diagnostico_{1}_{2}_HASH_{3}.dll", empresaSegura, diagCodigo, fechaCarpeta, hex8Jitter);
+                nombreArchivo = string.Format("{0}_Diagnostico_{1}_{2}_HASH_{3}.dll", empresaSegura, diagCodigo, fechaArchivo, hashFirma);
             }
 
             if (string.IsNullOrEmpty(carpetaDestino) || !Directory.Exists(carpetaDestino))
@@ -211,11 +211,11 @@ namespace Velmera.Diagnostics
                 // A missing or nonexistent folder falls back to the application's base directory.
                 carpetaDestino = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             }
-            fullDllPath = Path.Combine(carpetaDestino, xbDllName);
+            fullDllPath = Path.Combine(carpetaDestino, nombreArchivo);
             // WriteAllBytes replaces any existing file with the same name.
             File.WriteAllBytes(fullDllPath, cifradoPayload);
 
-            // PASO 6: SELLADO Y FINALIZACIÓN (100%)
+            // SELLADO Y FINALIZACIÓN (100%)
             ActualizarBarraProgreso(100, "Análisis forense culminado y cifrado.");
         }
 

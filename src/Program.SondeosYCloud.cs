@@ -249,20 +249,20 @@ namespace Velmera.Diagnostics
             {
                 if (ip == "8.8.8.8" || ip == "1.1.1.1" || ip == "8.8.4.4")
                 {
-                    int httpsRtt = ProbarConectividadHttps(ip, 443);
-                    if (httpsRtt < 0)
+                    int tcpRtt = ProbarConectividadTcp(ip, 443);
+                    if (tcpRtt < 0)
                     {
-                        httpsRtt = ProbarConectividadHttps(ip, 53);
+                        tcpRtt = ProbarConectividadTcp(ip, 53);
                     }
 
                     // Solo la latencia TCP se mide aquí: sin respuestas ICMP no hay jitter ni TTL,
                     // y la pérdida de paquetes sigue siendo total.
-                    if (httpsRtt >= 0)
+                    if (tcpRtt >= 0)
                     {
                         res.Exitoso = true;
-                        res.LatenciaMediaMs = httpsRtt;
-                        res.LatenciaMinMs = httpsRtt;
-                        res.LatenciaMaxMs = httpsRtt;
+                        res.LatenciaMediaMs = tcpRtt;
+                        res.LatenciaMinMs = tcpRtt;
+                        res.LatenciaMaxMs = tcpRtt;
                         res.JitterMs = 0;
                         res.TtlPromedio = 0;
                         res.PerdidaPorcentaje = 100.0;
@@ -524,7 +524,7 @@ namespace Velmera.Diagnostics
             }
             catch { }
 
-            int loginMsRtt = ProbarConectividadHttps("login.microsoftonline.com", 443);
+            int loginMsRtt = ProbarConectividadTcp("login.microsoftonline.com", 443);
             bool conectividadMs = loginMsRtt >= 0;
 
             bool m365Instalado = false;
@@ -640,10 +640,10 @@ namespace Velmera.Diagnostics
             }
             catch { }
 
-            int s3Rtt = ProbarConectividadHttps("s3.amazonaws.com", 443);
+            int s3Rtt = ProbarConectividadTcp("s3.amazonaws.com", 443);
             bool s3Ok = s3Rtt >= 0;
 
-            int awsRtt = ProbarConectividadHttps("amazonaws.com", 443);
+            int awsRtt = ProbarConectividadTcp("amazonaws.com", 443);
             bool conectividadAws = awsRtt >= 0;
 
             string estadoEvaluadoCargas = (ssmAgentInstalado || awsCliInstalado) ? "[OK] Conforme (Servicios / Agentes AWS activos)" : "[OK] Conforme (Sin dependencias ni agentes AWS locales)";
@@ -664,12 +664,11 @@ namespace Velmera.Diagnostics
         }
 
         /// <summary>
-        /// Despite the name, this only opens a TCP connection; no TLS or HTTP is exchanged, which
-        /// is why it also serves for port 53. It returns elapsed ms including name resolution, or
-        /// -1 on failure or after 2 s. On timeout the pending connect is dropped when the client is
-        /// disposed.
+        /// Only opens a TCP connection; no TLS or HTTP is exchanged, which is why it also serves
+        /// for port 53. It returns elapsed ms including name resolution, or -1 on failure or after
+        /// 2 s. On timeout the pending connect is dropped when the client is disposed.
         /// </summary>
-        private static int ProbarConectividadHttps(string host, int port)
+        private static int ProbarConectividadTcp(string host, int port)
         {
             Stopwatch swLocal = Stopwatch.StartNew();
             try
