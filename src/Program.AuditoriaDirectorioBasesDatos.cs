@@ -21,13 +21,13 @@ namespace Velmera.Diagnostics
         {
             sb.AppendLine("  \"diagnostico_active_directory\": {");
 
-            // 🛡️ NODO DE COMPATIBILIDAD: FLUJO PARA SERVIDORES STANDALONE
+            // Flujo para servidores stand-alone
             if (perfilEmpresa == "STANDALONE")
             {
                 bool subsistemaDnsActivo = false;
-                bool roleDnsInstaladoRegistry = false;
+                bool roleDnsInstalado = false;
                 bool subsistemaDhcpActivo = false;
-                bool roleDhcpInstaladoRegistry = false;
+                bool roleDhcpInstalado = false;
 
                 try
                 {
@@ -39,12 +39,12 @@ namespace Velmera.Diagnostics
                         {
                             // Being present in the service list is what marks the role as
                             // installed here; the registry is not read.
-                            roleDnsInstaladoRegistry = true;
+                            roleDnsInstalado = true;
                             subsistemaDnsActivo = (sc.Status == Service.ServiceControllerStatus.Running);
                         }
                         if (sc.ServiceName.Equals("DHCPServer", StringComparison.OrdinalIgnoreCase))
                         {
-                            roleDhcpInstaladoRegistry = true;
+                            roleDhcpInstalado = true;
                             subsistemaDhcpActivo = (sc.Status == Service.ServiceControllerStatus.Running);
                         }
                     }
@@ -57,17 +57,17 @@ namespace Velmera.Diagnostics
                 sb.AppendLine("    \"servicio_ntds_activo\": false,");
                 sb.AppendLine("    \"servicio_netlogon_activo\": false,");
                 sb.AppendLine("    \"servicio_dns_activo\": " + (subsistemaDnsActivo ? "true" : "false") + ",");
-                sb.AppendLine("    \"srv_dns_instalado\": " + (roleDnsInstaladoRegistry ? "true" : "false") + ",");
+                sb.AppendLine("    \"srv_dns_instalado\": " + (roleDnsInstalado ? "true" : "false") + ",");
                 sb.AppendLine("    \"srv_dns_activo\": " + (subsistemaDnsActivo ? "true" : "false") + ",");
                 sb.AppendLine("    \"srv_dns_reenviadores\": [],");
                 sb.AppendLine("    \"srv_dns_zonas\": [],");
-                sb.AppendLine("    \"srv_dns_estado\": \"" + (roleDnsInstaladoRegistry ? (subsistemaDnsActivo ? "[OK] Servidor DNS Local Activo" : "[ALERTA] Servidor DNS Local Inactivo") : "Servicio DNS no alojado en este host") + "\",");
+                sb.AppendLine("    \"srv_dns_estado\": \"" + (roleDnsInstalado ? (subsistemaDnsActivo ? "[OK] Servidor DNS Local Activo" : "[ALERTA] Servidor DNS Local Inactivo") : "Servicio DNS no alojado en este host") + "\",");
                 sb.AppendLine("    \"servicio_dhcp_activo\": " + (subsistemaDhcpActivo ? "true" : "false") + ",");
-                sb.AppendLine("    \"srv_dhcp_instalado\": " + (roleDhcpInstaladoRegistry ? "true" : "false") + ",");
+                sb.AppendLine("    \"srv_dhcp_instalado\": " + (roleDhcpInstalado ? "true" : "false") + ",");
                 sb.AppendLine("    \"srv_dhcp_activo\": " + (subsistemaDhcpActivo ? "true" : "false") + ",");
                 sb.AppendLine("    \"srv_dhcp_ambitos\": [],");
                 sb.AppendLine("    \"srv_dhcp_reservas_total\": 0,");
-                sb.AppendLine("    \"srv_dhcp_estado\": \"" + (roleDhcpInstaladoRegistry ? (subsistemaDhcpActivo ? "[OK] Servidor DHCP Local Activo" : "[ALERTA] Servidor DHCP Local Inactivo") : "Servicio DHCP no alojado localmente (Gestionado en Router / Gateway)") + "\",");
+                sb.AppendLine("    \"srv_dhcp_estado\": \"" + (roleDhcpInstalado ? (subsistemaDhcpActivo ? "[OK] Servidor DHCP Local Activo" : "[ALERTA] Servidor DHCP Local Inactivo") : "Servicio DHCP no alojado localmente (Gestionado en Router / Gateway)") + "\",");
                 sb.AppendLine("    \"servicio_dfs_activo\": false,");
                 sb.AppendLine("    \"servicio_dfsr_activo\": false,");
                 sb.AppendLine("    \"estado_dfs\": \"No aplicable - Servidor autónomo (Sin DC)\",");
@@ -80,7 +80,7 @@ namespace Velmera.Diagnostics
                 return;
             }
 
-            // RECONSTRUCCIÓN PROFUNDA: Detectando Active Directory, DNS, DHCP, Réplicas y PSO
+            // Detectando Active Directory, DNS, DHCP, Réplicas y PSO
             string dominio = Environment.UserDomainName;
             // A local logon reports the machine name as its domain, so any other value counts as
             // domain membership. This follows the account running the tool, not a direct query of

@@ -34,10 +34,10 @@ namespace Velmera.Diagnostics
             int nodosEstimados = ContarNodosRedLocales();
 
             // Configuracion dinamica inicial
-            int pings_gw_b = 15, pings_gw_e = 480;
-            int pings_dns_b = 15, pings_dns_e = 480;
-            int pings_goog_b = 40, pings_goog_e = 500;
-            int pings_cf_b = 35, pings_cf_e = 500;
+            int pings_gw_muestras = 15, pings_gw_intervalo = 480;
+            int pings_dns_muestras = 15, pings_dns_intervalo = 480;
+            int pings_goog_muestras = 40, pings_goog_intervalo = 500;
+            int pings_cf_muestras = 35, pings_cf_intervalo = 500;
             int trace_max_hops = 10, trace_timeout = 250;
 
             if (perfilEmpresa == "MULTI_SEDE_BANCARIO" || perfilEmpresa == "BANCA_MISION_CRITICA")
@@ -45,10 +45,10 @@ namespace Velmera.Diagnostics
                 // The node-based increase is capped at 35. For example, 100 nodes gives 50, capped
                 // to 35, so the gateway value becomes 75.
                 int adj1 = Math.Min(35, nodosEstimados / 2);
-                pings_gw_b = 40 + adj1; pings_gw_e = 550;
-                pings_dns_b = 40 + adj1; pings_dns_e = 550;
-                pings_goog_b = 110 + adj1; pings_goog_e = 580;
-                pings_cf_b = 90 + adj1; pings_cf_e = 580;
+                pings_gw_muestras = 40 + adj1; pings_gw_intervalo = 550;
+                pings_dns_muestras = 40 + adj1; pings_dns_intervalo = 550;
+                pings_goog_muestras = 110 + adj1; pings_goog_intervalo = 580;
+                pings_cf_muestras = 90 + adj1; pings_cf_intervalo = 580;
                 trace_max_hops = 15; trace_timeout = 300;
             }
             else if (perfilEmpresa == "PYME_CAMPUS" || perfilEmpresa == "MULTI_SEDE")
@@ -56,20 +56,20 @@ namespace Velmera.Diagnostics
                 // The increase is a third of the nodes, capped at 25. For example, 30 nodes gives
                 // 10, so the gateway value becomes 40.
                 int adj2 = Math.Min(25, nodosEstimados / 3);
-                pings_gw_b = 30 + adj2; pings_gw_e = 520;
-                pings_dns_b = 30 + adj2; pings_dns_e = 520;
-                pings_goog_b = 75 + adj2; pings_goog_e = 560;
-                pings_cf_b = 60 + adj2; pings_cf_e = 540;
+                pings_gw_muestras = 30 + adj2; pings_gw_intervalo = 520;
+                pings_dns_muestras = 30 + adj2; pings_dns_intervalo = 520;
+                pings_goog_muestras = 75 + adj2; pings_goog_intervalo = 560;
+                pings_cf_muestras = 60 + adj2; pings_cf_intervalo = 540;
                 trace_max_hops = 12; trace_timeout = 280;
             }
             else
             {
                 if (nodosEstimados > 5)
                 {
-                    pings_gw_b = 25; pings_gw_e = 500;
-                    pings_dns_b = 25; pings_dns_e = 500;
-                    pings_goog_b = 60; pings_goog_e = 520;
-                    pings_cf_b = 50; pings_cf_e = 520;
+                    pings_gw_muestras = 25; pings_gw_intervalo = 500;
+                    pings_dns_muestras = 25; pings_dns_intervalo = 500;
+                    pings_goog_muestras = 60; pings_goog_intervalo = 520;
+                    pings_cf_muestras = 50; pings_cf_intervalo = 520;
                 }
             }
 
@@ -77,10 +77,10 @@ namespace Velmera.Diagnostics
             // traceroute limits. Moving it earlier would let the profile values win in GUI mode.
             if (ModoGuiActivo)
             {
-                pings_gw_b = 4; pings_gw_e = 120;
-                pings_dns_b = 4; pings_dns_e = 120;
-                pings_goog_b = 5; pings_goog_e = 120;
-                pings_cf_b = 4; pings_cf_e = 120;
+                pings_gw_muestras = 4; pings_gw_intervalo = 120;
+                pings_dns_muestras = 4; pings_dns_intervalo = 120;
+                pings_goog_muestras = 5; pings_goog_intervalo = 120;
+                pings_cf_muestras = 4; pings_cf_intervalo = 120;
                 trace_max_hops = 6; trace_timeout = 80;
             }
 
@@ -104,18 +104,18 @@ namespace Velmera.Diagnostics
             // report as it is.
             if (!String.IsNullOrEmpty(gateway))
             {
-                prGw = ProbarPingMuestreo(gateway, pings_gw_b, pings_gw_e, 5, 20, "Muestreo Gateway " + gateway);
+                prGw = ProbarPingMuestreo(gateway, pings_gw_muestras, pings_gw_intervalo, 5, 20, "Muestreo Gateway " + gateway);
             }
 
             ActualizarBarraProgreso(21, "Muestreo ICMP Servidor DNS...");
             string dnsIP = dnsServers.Count > 0 ? dnsServers[0] : "8.8.8.8";
-            ProbarPingMuestreo(dnsIP, pings_dns_b, pings_dns_e, 21, 35, "Muestreo DNS " + dnsIP);
+            ProbarPingMuestreo(dnsIP, pings_dns_muestras, pings_dns_intervalo, 21, 35, "Muestreo DNS " + dnsIP);
 
             ActualizarBarraProgreso(36, "Muestreo profundo Internet Google...");
-            MetricasPingDetalladas prGoogle = ProbarPingMuestreo("8.8.8.8", pings_goog_b, pings_goog_e, 36, 50, "Ping/Jitter Google 8.8.8.8");
+            MetricasPingDetalladas prGoogle = ProbarPingMuestreo("8.8.8.8", pings_goog_muestras, pings_goog_intervalo, 36, 50, "Ping/Jitter Google 8.8.8.8");
 
             ActualizarBarraProgreso(51, "Muestreo Internet Cloudflare...");
-            MetricasPingDetalladas prCloud = ProbarPingMuestreo("1.1.1.1", pings_cf_b, pings_cf_e, 51, 62, "Ping/Jitter Cloudflare 1.1.1.1");
+            MetricasPingDetalladas prCloud = ProbarPingMuestreo("1.1.1.1", pings_cf_muestras, pings_cf_intervalo, 51, 62, "Ping/Jitter Cloudflare 1.1.1.1");
 
             ActualizarBarraProgreso(63, "Ejecutando Traceroute hacia Internet...");
             List<string> traceroute = ProbarTraceroute("8.8.8.8", trace_max_hops, 63, 72, trace_timeout);
@@ -162,13 +162,13 @@ namespace Velmera.Diagnostics
             // 15 s in steps of at most 1 s and shows a countdown.
             while (swGlobal.ElapsedMilliseconds < tiempoMaxAuditoria * 1000L)
             {
-                long elapsedMs = tiempoMaxAuditoria * 1000L - swGlobal.ElapsedMilliseconds;
+                long remainingMs = tiempoMaxAuditoria * 1000L - swGlobal.ElapsedMilliseconds;
                 // Rounds up, so 14.2 s remaining shows as 15.
-                int remainingSecs = (int)Math.Ceiling(elapsedMs / 1000.0);
+                int remainingSecs = (int)Math.Ceiling(remainingMs / 1000.0);
                 ActualizarBarraProgreso(74, String.Format("Monitoreo continuo de estabilidad, jitter y ráfagas ({0}s restantes)...", remainingSecs));
                 // Min keeps the last sleep from going past the budget. The loop condition keeps
                 // the value above zero.
-                Thread.Sleep((int)Math.Min(1000L, elapsedMs));
+                Thread.Sleep((int)Math.Min(1000L, remainingMs));
             }
 
             sb.AppendLine("    \"interfaces_activas\": {");
@@ -240,8 +240,8 @@ namespace Velmera.Diagnostics
                     {
                         ulong totalKB = Convert.ToUInt64(obj["TotalVisibleMemorySize"]);
                         ulong freeKB = Convert.ToUInt64(obj["FreePhysicalMemory"]);
-                        ramTotalGb = Math.Round((double)totalKB / 1048576.0, 2);
-                        ramFreeGb = Math.Round((double)freeKB / 1048576.0, 2);
+                        ramTotalGb = Math.Round(totalKB / 1048576.0, 2);
+                        ramFreeGb = Math.Round(freeKB / 1048576.0, 2);
                         osCaption = Convert.ToString(obj["Caption"]);
                         // A separate try means a bad boot time only leaves uptime at 0, while the
                         // memory and caption already read are kept.
@@ -324,8 +324,8 @@ namespace Velmera.Diagnostics
                 if (di.IsReady && di.DriveType == DriveType.Fixed)
                 {
                     // 1073741824 bytes is 1 GiB.
-                    double tamGb = Math.Round((double)di.TotalSize / 1073741824.0, 2);
-                    double libreGb = Math.Round((double)di.AvailableFreeSpace / 1073741824.0, 2);
+                    double tamGb = Math.Round(di.TotalSize / 1073741824.0, 2);
+                    double libreGb = Math.Round(di.AvailableFreeSpace / 1073741824.0, 2);
                     double pctLibre = tamGb > 0 ? Math.Round((libreGb / tamGb) * 100.0, 1) : 0.0;
                     // For example, a 500 GB drive with 60 GB free is at 12% and raises the alert.
                     bool alertaEspacio = pctLibre < 15.0;

@@ -48,7 +48,7 @@ namespace Velmera.Diagnostics
             bool fwActivo = fwDom && fwPriv && fwPub;
             string fwEstado = fwActivo ? "[OK] Firewall de Windows Activo en todos los Perfiles (Dominio, Privado, Público)" : "[ALERTA] Firewall Deshabilitado (Dominio:" + (fwDom?"ON":"OFF") + ", Privado:" + (fwPriv?"ON":"OFF") + ", Público:" + (fwPub?"ON":"OFF") + ")";
 
-            // 2) SMBv1 y firma SMB
+            // SMBv1 y firma SMB
             bool smbv1 = false, mrxsmb10 = false;
             try
             {
@@ -66,7 +66,7 @@ namespace Velmera.Diagnostics
             catch {}
             // SMBv1 is reported only when both the server SMB1 value is 1 and the driver is not
             // disabled. A missing SMB1 value counts as off.
-            bool smbv1Adentro = smbv1 && mrxsmb10;
+            bool smbv1Habilitado = smbv1 && mrxsmb10;
 
             bool smbSigning = false;
             try
@@ -80,7 +80,7 @@ namespace Velmera.Diagnostics
             }
             catch {}
 
-            // 3) Protocolos TLS/SSL Schannel
+            // Protocolos TLS/SSL Schannel
             bool ssl2 = false, ssl3 = false, tls10 = false, tls11 = false, tls12 = true, tls13 = true;
             try
             {
@@ -103,7 +103,7 @@ namespace Velmera.Diagnostics
             // flags are reported in the JSON but do not change this string.
             string estadoCifrado = (!ssl2 && !ssl3 && !tls10) ? "[OK] Cifrado Robusto (SSL 2.0, SSL 3.0 y TLS 1.0 Mitigados / TLS 1.2 y 1.3 Habilitados)" : "[ALERTA] Protocolos Obsoletos Habilitados (Vulnerabilidad POODLE / Cifrados Débiles)";
 
-            // 4) Deteccion inteligente de Servidores Web, Apache Tomcat e Inspeccion de Cabeceras HTTP
+            // Deteccion inteligente de Servidores Web, Apache Tomcat e Inspeccion de Cabeceras HTTP
             bool iis = false, tomcat = false;
             try
             {
@@ -158,7 +158,7 @@ namespace Velmera.Diagnostics
                     estadoCabecerasWeb = "[ALERTA] Cabeceras Incompletas (Se recomienda HSTS, X-Frame-Options, X-Content-Type-Options, CSP y Referrer-Policy en " + webServerDetectado + ")";
             }
 
-            // 5) Estado de Windows Defender / Antivirus / EDR
+            // Estado de Windows Defender / Antivirus / EDR
             bool defenderActivo = false;
             string antivirusNombre = "No detectado";
             try
@@ -224,13 +224,13 @@ namespace Velmera.Diagnostics
                         string lowerDisplay = sc.DisplayName.ToLower();
                         // These two vendor checks match regardless of service status and stop the
                         // scan immediately.
-                        if ((lowerName.Contains("csfalcon") || lowerName.Contains("csagent") || lowerDisplay.Contains("crowdstrike")))
+                        if (lowerName.Contains("csfalcon") || lowerName.Contains("csagent") || lowerDisplay.Contains("crowdstrike"))
                         {
                             defenderActivo = true;
                             antivirusNombre = "CrowdStrike Falcon Sensor (EDR Corporativo Activo)";
                             break;
                         }
-                        if ((lowerName.Contains("vsserv") || lowerName.Contains("bdservicehost") || lowerName.Contains("epsecurityservice") || lowerDisplay.Contains("bitdefender")))
+                        if (lowerName.Contains("vsserv") || lowerName.Contains("bdservicehost") || lowerName.Contains("epsecurityservice") || lowerDisplay.Contains("bitdefender"))
                         {
                             defenderActivo = true;
                             antivirusNombre = "Bitdefender Endpoint / Total Security (Protección Activa)";
@@ -238,7 +238,7 @@ namespace Velmera.Diagnostics
                         }
                         // Defender services count only while running and do not end the scan. A
                         // running entry from the known list below can still replace the name.
-                        if ((lowerName.Contains("windefend") || lowerName.Equals("sense")))
+                        if (lowerName.Contains("windefend") || lowerName.Equals("sense"))
                         {
                             if (sc.Status == ServiceControllerStatus.Running)
                             {
@@ -280,13 +280,13 @@ namespace Velmera.Diagnostics
                 catch {}
             }
 
-            // 6) Estado de Respaldos / Backup Corporativo (Hitachi, Veeam, Acronis, Veritas, Data Protector, etc.)
+            // Estado de Respaldos / Backup Corporativo (Hitachi, Veeam, Acronis, Veritas, Data Protector, etc.)
             List<string> backupMotoresDetectados = new List<string>();
             List<string> backupServiciosActivos = new List<string>();
             try
             {
-                ServiceController[] sc2 = ServiceController.GetServices();
-                foreach (ServiceController s in sc2)
+                ServiceController[] servicios = ServiceController.GetServices();
+                foreach (ServiceController s in servicios)
                 {
                     string sname = s.ServiceName.ToLower();
                     string sdisp = s.DisplayName.ToLower();
@@ -340,7 +340,7 @@ namespace Velmera.Diagnostics
             // detected" alert.
             string estadoBackup = (backupServiciosActivos.Count > 0) ? "[OK] Protección de Respaldo Corporativo Operativa (" + string.Join(", ", backupMotoresDetectados.ToArray()) + ")" : ((backupMotoresDetectados.Count > 0) ? "[ALERTA] Motores Instalados (" + string.Join(", ", backupMotoresDetectados.ToArray()) + ") pero con Servicios Inactivos" : "[ALERTA] Sin motor de respaldo corporativo detectado (Se recomienda Hitachi Ops Center / Veeam)");
 
-            // 7) Control de Parches de Seguridad / Hotfixes (KB)
+            // Control de Parches de Seguridad / Hotfixes (KB)
             int hfCount = 0;
             string lastKb = "No detectado";
             string lastInstallDateStr = "No registrada";
@@ -463,7 +463,7 @@ namespace Velmera.Diagnostics
             // Inyección de atributos al JSON serializado
             sb.AppendLine("    \"firewall_activo\": " + (fwActivo ? "true" : "false") + ",");
             sb.AppendLine("    \"firewall_estado\": \"" + EscapeJson(fwEstado) + "\",");
-            sb.AppendLine("    \"smbv1_habilitado\": " + (smbv1Adentro ? "true" : "false") + ",");
+            sb.AppendLine("    \"smbv1_habilitado\": " + (smbv1Habilitado ? "true" : "false") + ",");
             sb.AppendLine("    \"smb_firma_requerida\": " + (smbSigning ? "true" : "false") + ",");
             sb.AppendLine("    \"ssl2_activo\": " + (ssl2 ? "true" : "false") + ",");
             sb.AppendLine("    \"ssl3_activo\": " + (ssl3 ? "true" : "false") + ",");
