@@ -370,7 +370,7 @@ namespace Velmera.Diagnostics
                                respAws.Equals("Y", System.StringComparison.OrdinalIgnoreCase) ||
                                respAws.Equals("YES", System.StringComparison.OrdinalIgnoreCase));
 
-            string dominioAws = "";
+            string cuentaAwsIndicada = "";
             if (!evaluarAws && !string.IsNullOrEmpty(respAws) &&
                 !respAws.Equals("N", System.StringComparison.OrdinalIgnoreCase) &&
                 !respAws.Equals("NO", System.StringComparison.OrdinalIgnoreCase))
@@ -381,7 +381,7 @@ namespace Velmera.Diagnostics
                 // and "NO" never reach this test.
                 if (respAws.Length >= 6)
                 {
-                    evaluarAws = true; dominioAws = respAws;
+                    evaluarAws = true; cuentaAwsIndicada = respAws;
                 }
             }
 
@@ -389,7 +389,7 @@ namespace Velmera.Diagnostics
             {
                 MostrarDisclaimerLegal("AMAZON WEB SERVICES (AWS)");
 
-                string cuentaAws = dominioAws;
+                string cuentaAws = cuentaAwsIndicada;
                 if (string.IsNullOrEmpty(cuentaAws))
                 {
                     System.Console.ForegroundColor = System.ConsoleColor.Yellow;
